@@ -20,6 +20,12 @@ namespace ObvaVo.API.Implementation
         FileName = 12,
         ConnectionString = 13,
         Slider = 14,
-        Dimension = 15
+        Dimension = 15,
+
+        // Aliases under the names the app's callers use; same values as the kinds above.
+        ptNumber = Number,
+        ptColor = Color,
+        ptString = Text,
+        ptBoolean = CheckBox
     }
 }
