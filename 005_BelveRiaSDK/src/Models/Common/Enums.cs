@@ -15,7 +15,11 @@ public enum ExistingWallsModes
     /// <summary>
     /// None here is a real string value, "None", not a null.
     /// </summary>
-    None
+    None,
+    /// <summary>
+    /// Leaves the choice between keeping and removing existing walls to the service.
+    /// </summary>
+    Auto
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -49,7 +53,20 @@ public enum ShapeTypes
     Oval,
     Rectangle,
     Pentagon,
-    Octagon
+    Octagon,
+    /// <summary>
+    /// Default to Guard are linear wall tags; All means no wall filter and is not sent. Line and
+    /// DummyDesignQuery are count shapes.
+    /// </summary>
+    Default,
+    Fence,
+    Gate,
+    Railing,
+    Down,
+    Guard,
+    All,
+    Line,
+    DummyDesignQuery
 }
 
 /// <summary>
@@ -71,5 +88,10 @@ public enum ProcessType
     InProgress,
     Created,
     Window,
-    Ceiling
+    Ceiling,
+    /// <summary>
+    /// The two area kinds: net (room) area and the building footprint.
+    /// </summary>
+    AreaNetArea,
+    AreaFootprint
 }
