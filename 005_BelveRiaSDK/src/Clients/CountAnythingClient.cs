@@ -1,0 +1,29 @@
+using BelveRia.SDK.Interfaces;
+using BelveRia.SDK.Models.CountAnything;
+
+namespace BelveRia.SDK.Clients;
+
+/// <summary>
+/// <see cref="ICountAnythingClient"/> over HTTP: POST count-anything with a CountAnythingRequest,
+/// whose plan_imgs and ref_img are base64-encoded images (JPEG or PNG) and whose ref_coords is
+/// the reference box (cx, cy, w, h) normalised to the reference image. The reply names the event
+/// streams (jobs/{id}/events, see <see cref="SseEventService"/>): bulk_sse_id for the batch and one
+/// {"plan_N": id} entry per plan image, in request order, whose result event carries a
+/// CountAnythingChildResult. Bearer token and errors as in <see cref="BoostClient"/>.
+/// </summary>
+public sealed class CountAnythingClient : ICountAnythingClient
+{
+    private readonly ApiConnection _api;
+
+    /// <summary>Uses the caller's HttpClient (its BaseAddress is the API root) and leaves it open on dispose.</summary>
+    public CountAnythingClient(HttpClient httpClient) => _api = new ApiConnection(httpClient, ownsHttp: false);
+
+    public CountAnythingClient(string baseUrl) => _api = new ApiConnection(ApiConnection.CreateHttpClient(baseUrl), ownsHttp: true);
+
+    public void SetBearerToken(string token) => _api.SetBearerToken(token);
+
+    public Task<CountAnythingResponse> SubmitAsync(CountAnythingRequest request, CancellationToken cancellationToken = default)
+        => _api.PostJsonAsync<CountAnythingResponse>("count-anything", request, cancellationToken);
+
+    public void Dispose() => _api.Dispose();
+}
