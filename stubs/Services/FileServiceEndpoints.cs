@@ -21,6 +21,8 @@ public static class FileServiceEndpoints
     public static void MapFileService(this WebApplication app)
     {
         var files = new ConcurrentDictionary<Guid, StoredFile>();
+        // The AI API stand-in reads images named by file id from this store, as the real API fetches them from the file service.
+        BelveRiaImages.FileContent = id => Guid.TryParse(id, out var guid) && files.TryGetValue(guid, out var file) ? file.Data : null;
 
         app.MapPost("files", async (HttpRequest request) =>
         {
