@@ -349,7 +349,7 @@ public partial class App : System.Windows.Application
                 {
                     ["environment"] = "Production"
                 },
-                pageUrlOverride: "belveria://launch");
+                syntheticUrl: "belveria://launch");
         }
         catch
         {

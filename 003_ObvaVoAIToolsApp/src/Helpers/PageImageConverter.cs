@@ -241,7 +241,7 @@ internal static class PageImageConverter {
                 var pixels = PdfImageExtractor.GetImageDimensions(imagePath, pageIndex);
                 var psDims = obvaVo.GetPageDimensions(pageGuid);
                 diagnosticLog($"GetPlacementDims PDF pageGuid={pageGuid} file={Path.GetFileName(imagePath)} idx={pageIndex} | " +
-                    $"PdfPts={width}x{height} | WinRT={pixels.width}x{pixels.height} | ObvaVo={psDims?.width}x{psDims?.height}");
+                    $"PdfPts={width}x{height} | WinRT={pixels.width}x{pixels.height} | ObvaVo={psDims?.Width}x{psDims?.Height}");
             }
 
             // A failed point lookup returns 0×0, which maps to null here.
@@ -249,7 +249,7 @@ internal static class PageImageConverter {
         }
 
         var dims = obvaVo.GetPageDimensions(pageGuid);
-        diagnosticLog?.Invoke($"GetPlacementDims raster pageGuid={pageGuid} file={Path.GetFileName(imagePath)} | ObvaVo={dims?.width}x{dims?.height}");
+        diagnosticLog?.Invoke($"GetPlacementDims raster pageGuid={pageGuid} file={Path.GetFileName(imagePath)} | ObvaVo={dims?.Width}x{dims?.Height}");
         return dims is ({ } w, { } h) && w > 0 && h > 0 ? dims : null;
     }
 

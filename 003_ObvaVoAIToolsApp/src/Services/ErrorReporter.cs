@@ -40,9 +40,9 @@ public class ErrorReporter : IErrorReporter
         });
     }
 
-    public void Report(Exception ex, string? context = null, bool showDialog = true)
+    public void Report(Exception ex, string? context = null, bool showDialog = true, bool isCrash = false)
     {
-        SafeLog(ex, context);
+        SafeLog(ex, context, isCrash);
 
         // Logging happens even when the dialog is suppressed or already showing, so no report is
         // lost from the log.
@@ -60,7 +60,7 @@ public class ErrorReporter : IErrorReporter
         {
             // The log preserves the secondary failure alongside the original;
             // it is not rethrown so the process stays alive.
-            SafeLog(dialogEx, "ErrorReporter.Dialog");
+            SafeLog(dialogEx, "ErrorReporter.Dialog", false);
         }
         finally
         {
@@ -71,13 +71,16 @@ public class ErrorReporter : IErrorReporter
 
     // Never lets a logger failure escape — we don't want a logging bug to
     // mask the original error the user just hit.
-    private void SafeLog(Exception ex, string? context)
+    private void SafeLog(Exception ex, string? context, bool isCrash)
     {
         try
         {
             var prefix = string.IsNullOrEmpty(context) ? "" : $"[{context}] ";
             // The prefix is empty when context is null or empty, otherwise "[context] ".
-            _logger.LogError(ex, "{Prefix}Unhandled exception: {Type}", prefix, ex.GetType().Name);
+            if (isCrash)
+                _logger.LogCritical(ex, "{Prefix}CRASH: unhandled exception: {Type}", prefix, ex.GetType().Name);
+            else
+                _logger.LogError(ex, "{Prefix}Unhandled exception: {Type}", prefix, ex.GetType().Name);
         }
         catch
         {

@@ -258,7 +258,7 @@ public class ObvaVoService : IObvaVoService
     /// Reads the Reassign Belveria's persistent copy-option preferences.
     /// Missing or unparseable settings default to deleteOriginal = <c>true</c>, onlySelected = <c>false</c>.
     /// </summary>
-    public (bool DeleteOriginal, bool OnlySelected) GetReassignTakeoffPreferences()
+    public (bool DeleteOriginalItem, bool OnlySelectedSections) GetReassignTakeoffPreferences()
     {
         // The default is to delete the original item and to copy all sections, not only the
         // selected ones.

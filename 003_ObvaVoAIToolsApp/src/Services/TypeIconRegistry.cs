@@ -61,7 +61,7 @@ public class TypeIconRegistry
         {
             // Folders are keyed by the literal "Folder" regardless of ItemClass, so they rely on a
             // type file named "Folder" or "_Folder".
-            var key = node.Kind == TakeoffNodeKind.Folder ? "Folder" : node.ItemClass;
+            var key = node.Kind == NodeKind.Folder ? "Folder" : node.ItemClass;
             var icon = GetIcon(key);
             // A miss leaves the node untouched rather than clearing it, so repeated passes are
             // harmless.

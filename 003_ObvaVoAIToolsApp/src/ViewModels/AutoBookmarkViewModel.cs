@@ -4,7 +4,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ObvaVo.AITools.App.Interop;
 
 namespace ObvaVo.AITools.App.ViewModels;
 

@@ -5,11 +5,6 @@ using ObvaVo.AITools.App.Models;
 
 namespace ObvaVo.AITools.App.ViewModels;
 
-public interface IClosableViewModel
-{
-    event Action<bool>? RequestClose;
-}
-
 /// <summary>ViewModel for the 2-tab Change Takeoff dialog.
 /// Tabs:
 ///   • Existing Items — takeoff items currently in the document (lazy items tree)

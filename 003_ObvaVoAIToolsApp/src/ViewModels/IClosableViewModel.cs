@@ -16,5 +16,5 @@ public interface IClosableViewModel
     /// The view model holds a reference to every handler. Detach the handler when the window closes
     /// if the view model can outlive the window.
     /// </summary>
-    event Action<bool> RequestClose;
+    event Action<bool>? RequestClose;
 }

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Data;
-using ObvaVo.AITools.App.ViewModels.Interfaces;
 
 namespace ObvaVo.AITools.App.ViewModels;
 

@@ -1,6 +1,5 @@
 using ObvaVo.AITools.App.Helpers;
 using ObvaVo.AITools.App.ViewModels;
-using ObvaVo.AITools.Core.Services;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using FileService.SDK.Interfaces;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -200,7 +201,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
                 var (cachedFileId, cachedDims) = PageImageConverter.CheckCache(pageGuid, imagePath, pageIndex, _obvaVo);
                 _logger.LogInformation("DIAG CheckCache pageGuid={PageGuid} file={File} idx={Idx} | uploadDims={UD} | cachedFileId={FID}",
                     pageGuid, Path.GetFileName(imagePath), pageIndex,
-                    cachedDims.HasValue ? $"{cachedDims.Value.Width}x{cachedDims.Value.Height}" : "null",
+                    cachedDims.HasValue ? $"{cachedDims.Value.width}x{cachedDims.Value.height}" : "null",
                     cachedFileId ?? "none");
                 phase1.Add(new PagePhase1(pageGuid, imagePath, pageIndex, cachedFileId, cachedDims));
             }
@@ -325,15 +326,15 @@ public class AIAutoBookmarkCommand : IPluginCommand
             var resultItems = new List<AutoBookmarkResultItem>();
             string? partialFailureMessage = null;
 
-            // Failed ends the run before anything is written. PartialFailure still applies the
+            // FAILED ends the run before anything is written. PARTIAL still applies the
             // sections and symbols that came back and only shows a notice.
-            if (result.Status == AutoLinkingProjectStatus.Failed)
+            if (result.Status == AutoLinkingProjectStatus.FAILED)
             {
                 _notifications.ShowError($"Auto Bookmark failed: {result.Message}");
                 return 4;
             }
 
-            if (result.Status == AutoLinkingProjectStatus.PartialFailure)
+            if (result.Status == AutoLinkingProjectStatus.PARTIAL)
             {
                 partialFailureMessage = $"Some pages could not be processed: {result.Message}";
             }

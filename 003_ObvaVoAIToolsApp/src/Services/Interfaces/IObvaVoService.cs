@@ -180,12 +180,12 @@ public interface IObvaVoService
     List<PageEntry> LoadJobPages();
 
     /// <summary>
-    /// Returns (name, path, type) tuples for every takeoff item in the current job.
+    /// Returns (guid, name, color) tuples for every Count item in the current job.
     /// Drives display-name resolution for BackOut items; without this, the first-attempt
     /// link often timed out because FindTakeoffItemByDisplayName worked off a stale
     /// job snapshot in the API process.
     /// </summary>
-    List<(string Name, string Path, string Type)> GetAllCountItems();
+    List<(string Guid, string Name, string? Color)> GetAllCountItems();
 
     /// <summary>
     /// Generic per-page property read. Returns "" on failure.
@@ -224,7 +224,7 @@ public interface IObvaVoService
     /// The bookmark spans the normalized rectangle (x1Norm, y1Norm)–(x2Norm, y2Norm);
     /// the fallback image size is used when the page dimensions cannot be read.
     /// </summary>
-    (string Guid, string Path) CreateBookmark(
+    (string Guid, string FullPath) CreateBookmark(
         string pageGuid, string name,
         double x1Norm, double y1Norm,
         double x2Norm, double y2Norm,
@@ -250,7 +250,7 @@ public interface IObvaVoService
     /// SearchTakeoffItemsByType("Bookmark") — matches whole-job scope that
     /// ObvaVoTakeoff.GetBookmarksRelatedToPage uses.
     /// </summary>
-    Dictionary<string, (string Guid, string Path)> LoadExistingBookmarks();
+    Dictionary<string, (string Guid, string FullPath)> LoadExistingBookmarks();
 
     /// <summary>
     /// Deletes the item at the given path. Returns true on success.
@@ -278,7 +278,7 @@ public interface IObvaVoService
     /// </summary>
     int CleanupOrphanedHighlighters(
         IEnumerable<string> pageGuids,
-        IReadOnlyDictionary<string, (string Guid, string Path)> existingBookmarks);
+        IReadOnlyDictionary<string, (string Guid, string FullPath)> existingBookmarks);
 
     /// <summary>
     /// Returns the page's pixel-space (width, height) — the same coordinate space
@@ -286,7 +286,7 @@ public interface IObvaVoService
     /// ObvaVo rasterizes the PDF into this fixed coordinate system, so these
     /// dimensions are independent of the user's zoom / DPI. Returns null on failure.
     /// </summary>
-    System.ValueTuple<int, int>? GetPageDimensions(string pageGuid);
+    (int Width, int Height)? GetPageDimensions(string pageGuid);
 
     /// <summary>
     /// Drops every cache that depends on the active page. After a bookmark or
@@ -333,7 +333,7 @@ public interface IObvaVoService
     /// </summary>
     /// <param name="toolHint">"linear" to reference a linear markup, "area" for
     /// an area markup. Any other value, or null, skips reference capture.</param>
-    System.ValueTuple<string, System.Collections.Generic.List<double>, BitmapSource>? CaptureReferenceRegion(string toolHint);
+    (string ImagePath, System.Collections.Generic.List<double> BBox, BitmapSource SourceImage)? CaptureReferenceRegion(string toolHint);
 
     // ==========================================
     // Find Items and Create Backouts
