@@ -74,6 +74,7 @@ public static class ServiceConfiguration
         services.AddSingleton<IPluginCommand, AITakeoffAreaCommand>();
         services.AddSingleton<IPluginCommand, AITakeoffLinearCommand>();
         services.AddSingleton<IPluginCommand, AIAutoBookmarkCommand>();
+        services.AddSingleton<IPluginCommand, AIAutoScaleCommand>();
         services.AddSingleton<IPluginCommand, ChangeTakeoffCommand>();
         services.AddSingleton<IPluginCommand, UpdateCommand>();
         services.AddSingleton<IPluginCommand, LogoutCommand>();
