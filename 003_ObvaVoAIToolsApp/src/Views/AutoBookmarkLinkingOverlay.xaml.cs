@@ -1,13 +1,15 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media.Animation;
+using ObvaVo.AITools.App.Services.Interfaces;
 
 namespace ObvaVo.AITools.App.Views;
 
 /// <summary>
 /// Non-modal progress card shown while linking bookmarks.
 /// </summary>
-public partial class AutoBookmarkLinkingOverlay : Window
+public partial class AutoBookmarkLinkingOverlay : Window, IAutoBookmarkLinkingOverlay
 {
     /// <summary>
     /// This is a plain Window, so none of the AIToolsDialogBase settings (topmost, no taskbar
@@ -41,6 +43,49 @@ public partial class AutoBookmarkLinkingOverlay : Window
         ProgressIndicator.IsIndeterminate = false;
         ProgressIndicator.Value = ProgressIndicator.Maximum;
     }
+    /// <summary>
+    /// The window is reused for every run, so Show puts back the pending state that MarkComplete
+    /// left behind. The link count is not shown.
+    /// </summary>
+    void IAutoBookmarkLinkingOverlay.Show(int bookmarkCount, int linkCount, int pageCount, bool showDurationWarning) =>
+        OnDispatcher(() =>
+        {
+            ResultSummary = $"{bookmarkCount} bookmark(s) across {pageCount} page(s)";
+            ShowDurationWarning = showDurationWarning;
+            LinkingPendingIcon.Visibility = Visibility.Visible;
+            LinkingDoneIcon.Visibility = Visibility.Collapsed;
+            LinkingStatusText.Text = "Linking bookmarks…";
+            ProgressIndicator.IsIndeterminate = true;
+            Show();
+        });
+
+    void IAutoBookmarkLinkingOverlay.MarkComplete() => OnDispatcher(MarkComplete);
+
+    void IAutoBookmarkLinkingOverlay.Hide() => OnDispatcher(Hide);
+
+    /// <summary>
+    /// Runs at once on the UI thread; from another thread it is queued rather than waited for, so
+    /// a caller holding up the UI thread cannot deadlock on the overlay.
+    /// </summary>
+    private void OnDispatcher(Action action)
+    {
+        if (Dispatcher.CheckAccess())
+            action();
+        else
+            Dispatcher.BeginInvoke(action);
+    }
+
+    /// <summary>
+    /// One window serves every run, so the title-bar close only hides it; a closed window could
+    /// not be shown again.
+    /// </summary>
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        e.Cancel = true;
+        Hide();
+        base.OnClosing(e);
+    }
+
     private void OnLoaded(object? sender, RoutedEventArgs e)
     {
         // Card starts at opacity 0 in XAML, so without this animation the card would stay

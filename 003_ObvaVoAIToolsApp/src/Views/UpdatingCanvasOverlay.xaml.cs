@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
+using ObvaVo.AITools.App.Services.Interfaces;
 
 namespace ObvaVo.AITools.App.Views;
 
@@ -11,7 +12,7 @@ namespace ObvaVo.AITools.App.Views;
 [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "For SuppressMessage attributes below")]
 [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0130:Namespace does not match folder structure", Justification = "Views are in Views folder but use top-level namespace")]
 [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0290:Use primary constructor", Justification = "Primary constructors have compatibility issues with this project configuration")]
-public partial class UpdatingCanvasOverlay : Window
+public partial class UpdatingCanvasOverlay : Window, IUpdatingCanvasOverlay
 {
     /// <summary>
     /// The default is an empty string. The callback only fires on a change, so the XAML text shows
@@ -58,6 +59,30 @@ public partial class UpdatingCanvasOverlay : Window
             EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut },
         };
         this.Card.BeginAnimation(OpacityProperty, fade);
+    }
+
+    /// <summary>
+    /// Mutation scopes open and close on pool threads as well as the UI thread, so the window is
+    /// reached through its own dispatcher.
+    /// </summary>
+    void IUpdatingCanvasOverlay.Show(string message) => this.OnDispatcher(() =>
+    {
+        this.Message = message;
+        this.Show();
+    });
+
+    void IUpdatingCanvasOverlay.Hide() => this.OnDispatcher(this.Hide);
+
+    /// <summary>
+    /// Runs at once on the UI thread; from another thread it is queued rather than waited for, so
+    /// a caller holding up the UI thread cannot deadlock on the overlay.
+    /// </summary>
+    private void OnDispatcher(Action action)
+    {
+        if (this.Dispatcher.CheckAccess())
+            action();
+        else
+            this.Dispatcher.BeginInvoke(action);
     }
 
     private static void OnMessageChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
