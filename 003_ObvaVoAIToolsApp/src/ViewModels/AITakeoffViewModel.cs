@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
+using System.Windows.Data;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -18,6 +19,24 @@ public class AITakeoffViewModel : ObservableObject, IClosableViewModel
     private int _currentPage;
     private bool _isLoading;
     public const double BlankHeightFallbackFeet = 1.0;
+
+    public AITakeoffViewModel()
+    {
+        SelectLinearCommand = new RelayCommand(SelectLinear);
+        SelectAreaCommand = new RelayCommand(SelectArea);
+        SelectCountCommand = new RelayCommand(SelectCount);
+        ContinueCommand = new AsyncRelayCommand(OnContinueAsync);
+        BackCommand = new RelayCommand(OnBack);
+        CancelCommand = new RelayCommand(OnCancel);
+        SubmitCommand = new RelayCommand(OnSubmit);
+        SelectAllPagesCommand = new RelayCommand(OnSelectAllPages);
+
+        // The filter is re-run only when PageFilterText changes and refreshes the view.
+        PagesView = CollectionViewSource.GetDefaultView(Pages);
+        PagesView.Filter = FilterPage;
+
+        InitializeCountItems();
+    }
 
     public int CurrentPage
     {

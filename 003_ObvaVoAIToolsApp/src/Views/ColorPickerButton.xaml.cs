@@ -28,6 +28,8 @@ public partial class ColorPickerButton : UserControl
         InitializeComponent();
         // Swatches is static, so every instance shares one array and its brushes.
         ColorGrid.DataContext = Swatches;
+        // A placement callback is a delegate property, which XAML cannot name as a handler.
+        ColorPopup.CustomPopupPlacementCallback = PositionPopup;
     }
 
     /// <summary>
