@@ -64,6 +64,7 @@ public static class ServiceConfiguration
             new FileServiceClient(settings.FileServiceBaseUrl, logger: sp.GetService<ILogger<FileServiceClient>>()));
         services.AddSingleton<IBoostClient>(_ => new BoostClient(settings.BelveRiaApiBaseUrl));
         services.AddSingleton<ISseEventService>(_ => new SseEventService(settings.BelveRiaApiBaseUrl));
+        services.AddSingleton<ICountAnythingClient>(_ => new CountAnythingClient(settings.BelveRiaApiBaseUrl));
         services.AddSingleton<AITakeoffService>();
         services.AddSingleton<ChangeTakeoffOrchestrator>();
         services.AddSingleton<TypeIconRegistry>();
@@ -75,6 +76,7 @@ public static class ServiceConfiguration
         services.AddSingleton<IPluginCommand, AITakeoffLinearCommand>();
         services.AddSingleton<IPluginCommand, AIAutoBookmarkCommand>();
         services.AddSingleton<IPluginCommand, AIAutoScaleCommand>();
+        services.AddSingleton<IPluginCommand, AIAutoCountCommand>();
         services.AddSingleton<IPluginCommand, ChangeTakeoffCommand>();
         services.AddSingleton<IPluginCommand, UpdateCommand>();
         services.AddSingleton<IPluginCommand, LogoutCommand>();
