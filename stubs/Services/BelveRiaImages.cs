@@ -12,7 +12,7 @@ public static class BelveRiaImages
     /// them from the file service; in-process the file service stand-in's store is consulted
     /// through this, set when that store is mapped. Unknown ids give null.
     /// </summary>
-    public static Func<string, byte[]?> FileContent { get; set; } = _ => null;
+    public static Func<string, byte[]?> FileContent { get; set; } = FileServiceEndpoints.Content;
 
     /// <summary>
     /// Pixel size of a PNG (IHDR) or JPEG (first SOF marker); null for anything else, which the

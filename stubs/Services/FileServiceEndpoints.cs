@@ -18,11 +18,15 @@ public static class FileServiceEndpoints
         public volatile string ScanStatus = "pending";
     }
 
+    // One store for every started instance (ids are GUIDs), so stand-ins started side by side in one
+    // process all answer from it.
+    private static readonly ConcurrentDictionary<Guid, StoredFile> files = new();
+
+    /// <summary>The stored bytes of a file id, or null; the AI API stand-in reads images named by file id through it, as the real API fetches them from the file service.</summary>
+    public static byte[]? Content(string id) => Guid.TryParse(id, out var guid) && files.TryGetValue(guid, out var file) ? file.Data : null;
+
     public static void MapFileService(this WebApplication app)
     {
-        var files = new ConcurrentDictionary<Guid, StoredFile>();
-        // The AI API stand-in reads images named by file id from this store, as the real API fetches them from the file service.
-        BelveRiaImages.FileContent = id => Guid.TryParse(id, out var guid) && files.TryGetValue(guid, out var file) ? file.Data : null;
 
         app.MapPost("files", async (HttpRequest request) =>
         {
