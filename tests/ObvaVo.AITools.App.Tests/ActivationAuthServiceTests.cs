@@ -1,0 +1,84 @@
+using Activations.SDK.Models;
+using Microsoft.Extensions.Logging.Abstractions;
+using ObvaVo.AITools.App.Helpers;
+using ObvaVo.AITools.App.Services;
+
+namespace ObvaVo.AITools.App.Tests;
+
+[Collection("activation state")]
+public class ActivationAuthServiceTests : ActivationStateTest
+{
+    private const string Target = "ObvaVo.AITools:BoostToken";
+    private readonly MemoryCredentialStore _store = new();
+
+    private ActivationAuthService Auth(ScriptedActivationsClient client) =>
+        new(_store, client, Host(), NullLogger<ActivationAuthService>.Instance);
+
+    [Fact]
+    public async Task Cached_unexpired_token_with_unlock_code_is_used_without_asking_the_server()
+    {
+        var token = Jwt(DateTimeOffset.UtcNow.AddHours(1), "BelveRia");
+        _store.Tokens[Target] = token;
+        ActivationStateStore.SaveUnlockCode("UNLOCK-1");
+        var client = new ScriptedActivationsClient(new LicensesResponse { Success = false });
+
+        var auth = Auth(client);
+
+        Assert.Equal(token, await auth.EnsureAuthenticatedAsync());
+        Assert.Equal(0, client.Calls);
+        Assert.Equal(4, auth.SubscriptionRank);
+    }
+
+    [Fact]
+    public async Task Expired_token_goes_to_the_server_and_a_granted_licence_is_stored()
+    {
+        _store.Tokens[Target] = Jwt(DateTimeOffset.UtcNow.AddMinutes(2), "BelveRia");
+        ActivationStateStore.SaveUnlockCode("OLD");
+        var fresh = Jwt(DateTimeOffset.UtcNow.AddHours(8), "BelveRia");
+        var client = new ScriptedActivationsClient(new LicensesResponse
+        {
+            Success = true, BoostSessionToken = fresh, UnlockCode = "UNLOCK-2", Edition = "Pro", SubscriptionRank = 5,
+        });
+
+        var auth = Auth(client);
+
+        Assert.Equal(fresh, await auth.EnsureAuthenticatedAsync());
+        Assert.Equal(1, client.Calls);
+        Assert.Equal(fresh, _store.Tokens[Target]);
+        Assert.Equal(("UNLOCK-2", "Pro"), (ActivationStateStore.GetUnlockCode(), ActivationStateStore.GetEdition()));
+        Assert.True(auth.IsBoostEnabled);
+    }
+
+    [Theory]
+    [InlineData("Subscription upgrade required", true, null)]
+    [InlineData("No license available for edition Pro", false, ActivationFailureReason.NoLicensesAvailable)]
+    [InlineData("All seats taken, none available", false, ActivationFailureReason.NoLicensesAvailable)]
+    [InlineData("Maintenance expired on 01/01/25", false, ActivationFailureReason.MaintenanceExpired)]
+    [InlineData("Your subscription has expired", false, ActivationFailureReason.SubscriptionExpired)]
+    [InlineData("Server busy", false, ActivationFailureReason.Unknown)]
+    public async Task Refusals_set_upgrade_or_the_mapped_reason(string message, bool upgrade, ActivationFailureReason? reason)
+    {
+        var auth = Auth(new ScriptedActivationsClient(new LicensesResponse { Success = false, Message = message }));
+
+        Assert.Null(await auth.EnsureAuthenticatedAsync());
+        Assert.Equal(upgrade, auth.RequiresUpgrade);
+        Assert.Equal(reason, auth.LastActivationFailure);
+        Assert.False(_store.Tokens.ContainsKey(Target));
+    }
+
+    [Fact]
+    public void Logout_clears_token_unlock_code_and_edition()
+    {
+        _store.Tokens[Target] = Jwt(DateTimeOffset.UtcNow.AddHours(1));
+        ActivationStateStore.SaveUnlockCode("UNLOCK-1");
+        ActivationStateStore.SaveEdition("Pro");
+        var auth = Auth(new ScriptedActivationsClient(new LicensesResponse()));
+
+        auth.Logout();
+
+        Assert.Empty(_store.Tokens);
+        Assert.Null(ActivationStateStore.GetUnlockCode());
+        Assert.Null(ActivationStateStore.GetEdition());
+        Assert.False(auth.IsLicenseActivated);
+    }
+}

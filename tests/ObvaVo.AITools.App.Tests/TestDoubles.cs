@@ -1,0 +1,81 @@
+using System.Text;
+using System.Text.Json;
+using Activations.SDK.Interfaces;
+using Activations.SDK.Models;
+using ObvaVo.API.Implementation;
+using ObvaVo.AITools.App.Helpers;
+using ObvaVo.AITools.App.Services;
+using ObvaVo.AITools.App.Services.Interfaces;
+
+namespace ObvaVo.AITools.App.Tests;
+
+/// <summary>Tests that touch the machine-wide activation state run one at a time.</summary>
+[CollectionDefinition("activation state", DisableParallelization = true)]
+public class ActivationStateCollection;
+
+/// <summary>Points the activation state store at a fresh folder for each test.</summary>
+public abstract class ActivationStateTest : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "aitools-tests", Guid.NewGuid().ToString("N"));
+
+    protected ActivationStateTest() => ActivationStateStore.Folder = _folder;
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+    }
+
+    /// <summary>The service over the host stand-in, licensed and activated unless told otherwise.</summary>
+    protected static ObvaVoService Host(string edition = "Professional", string version = "11.0.3")
+    {
+        var host = new ObvaVoHost.ObvaVoHostApplication { CurrentVersion = version, Edition = edition };
+        host.Unlock("Professional", 11, 0);
+        host.SetActivationCredentials("enc-customer", "enc-pin");
+        return new ObvaVoService(new ObvaVoApplication(host));
+    }
+
+    /// <summary>An unsigned JWT with the given expiry and features, as the licence server issues it.</summary>
+    protected static string Jwt(DateTimeOffset expires, params string[] features)
+    {
+        static string Part(object o) => Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(o))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return $"{Part(new { alg = "none" })}.{Part(new { exp = expires.ToUnixTimeSeconds(), features, subscription_rank = 4 })}.";
+    }
+}
+
+public sealed class MemoryCredentialStore : ICredentialStore
+{
+    public Dictionary<string, string> Tokens { get; } = [];
+    public string? GetToken(string targetName) => Tokens.GetValueOrDefault(targetName);
+    public string? GetRefreshToken(string targetName) => null;
+    public void SaveTokens(string targetName, string token, string refreshToken) => Tokens[targetName] = token;
+    public void DeleteTokens(string targetName) => Tokens.Remove(targetName);
+}
+
+/// <summary>Answers every licence request with the given response and counts the calls.</summary>
+public sealed class ScriptedActivationsClient(LicensesResponse response) : IActivationsClient
+{
+    public int Calls { get; private set; }
+    public Task<LicensesResponse> LicensesAsync(EncryptedLicensesRequest request, CancellationToken cancellationToken = default)
+    {
+        Calls++;
+        return Task.FromResult(response);
+    }
+    public Task<DeactivationResponse> DeactivateLicensesAsync(EncryptedDeactivationLicensesRequest request, CancellationToken cancellationToken = default) =>
+        throw new NotSupportedException();
+    public void Dispose() { }
+}
+
+/// <summary>The window-bound services record what they were asked instead of drawing.</summary>
+public sealed class RecordingUi : INotificationService, IUpdatingCanvasOverlay, IAutoBookmarkLinkingOverlay
+{
+    public List<string> Events { get; } = [];
+    public void ShowInfo(string message) => Events.Add("info: " + message);
+    public void ShowSuccess(string message) => Events.Add("success: " + message);
+    public void ShowError(string message) => Events.Add("error: " + message);
+    public void ShowDownloadProgress(string message, double percent) => Events.Add("progress: " + message);
+    public void Dismiss() => Events.Add("dismiss");
+    public void Show(string message) => Events.Add("overlay: " + message);
+    public void Show(int bookmarkCount, int linkCount, int pageCount, bool showDurationWarning) => Events.Add("linking overlay");
+    public void MarkComplete() => Events.Add("linking complete");
+    public void Hide() => Events.Add("overlay hidden");
+}
