@@ -19,10 +19,11 @@ namespace ObvaVo.AITools.App.Services;
 /// into ObvaVo takeoff items and sections.
 /// </summary>
 /// <remarks>
-/// Predictions are 0..1 fractions of the image that was sent. That image shows the page turned
-/// clockwise by the page's rotation, as ObvaVo displays it, while sections are stored in the
-/// page's own frame; so every point is turned back before it is written, and the page size given
-/// as the fallback for a section is the image size with its sides swapped for quarter turns.
+/// Predictions are 0..1 fractions of the image that was sent. For a PDF page that image is the
+/// render turned counter-clockwise by the page's rotation, while sections are stored in the
+/// page's own frame; so every point is turned back (clockwise) before it is written, and the page
+/// size given as the fallback for a section is the image size with its sides swapped for quarter
+/// turns.
 /// </remarks>
 public class AITakeoffService
 {
@@ -171,8 +172,9 @@ public class AITakeoffService
     }
 
     /// <summary>
-    /// Renders the PDF page the way Auto Bookmark does (PdfRenderer at the page's native size,
-    /// turned by the page's rotation), so the API sees the page as ObvaVo shows it.
+    /// Renders the PDF page to JPEG at its native size (PdfRenderer, or the embedded raster when
+    /// the renderer fails), as Auto Bookmark does, but turned counter-clockwise by the page's
+    /// rotation; <see cref="ToPage(Vector, int)"/> undoes that turn.
     /// </summary>
     private static string RenderPdfPage(string filePath, int pageIndex, int pageRotation)
     {
@@ -398,7 +400,7 @@ public class AITakeoffService
         var list = predictions.ToList();
         return new PlannedSection(pageGuid,
             list.Select(p => ToPage(Centre(p.Points), pageRotation)).ToList(), width, height,
-            Rotations: list.Select(p => (((p.Rotation ?? 0) - pageRotation) % 360 + 360) % 360).ToList());
+            Rotations: list.Select(p => (((p.Rotation ?? 0) + pageRotation) % 360 + 360) % 360).ToList());
     }
 
     private static Vector Centre(List<Vector> points) =>
@@ -410,12 +412,12 @@ public class AITakeoffService
     private static List<Vector> ToPage(IEnumerable<Vector> points, int pageRotation) =>
         points.Select(p => ToPage(p, pageRotation)).ToList();
 
-    /// <summary>Turns a point of the sent image counter-clockwise by the page's rotation, back into the page's frame.</summary>
+    /// <summary>Turns a point of the sent image clockwise by the page's rotation, undoing the render's counter-clockwise turn.</summary>
     private static Vector ToPage(Vector p, int pageRotation) => pageRotation switch
     {
-        90 => new Vector { X = p.Y, Y = 1 - p.X },
+        90 => new Vector { X = 1 - p.Y, Y = p.X },
         180 => new Vector { X = 1 - p.X, Y = 1 - p.Y },
-        270 => new Vector { X = 1 - p.Y, Y = p.X },
+        270 => new Vector { X = p.Y, Y = 1 - p.X },
         _ => p
     };
 }
