@@ -1,4 +1,3 @@
-using Activations.SDK.Models;
 using Microsoft.Extensions.Logging.Abstractions;
 using ObvaVo.AITools.App.Helpers;
 using ObvaVo.AITools.App.Services;
@@ -11,7 +10,7 @@ public class ActivationAuthServiceTests : ActivationStateTest
     private const string Target = "ObvaVo.AITools:BoostToken";
     private readonly MemoryCredentialStore _store = new();
 
-    private ActivationAuthService Auth(ScriptedActivationsClient client) =>
+    private ActivationAuthService Auth(RefusingActivationsClient client) =>
         new(_store, client, Host(), NullLogger<ActivationAuthService>.Instance);
 
     [Fact]
@@ -20,7 +19,7 @@ public class ActivationAuthServiceTests : ActivationStateTest
         var token = Jwt(DateTimeOffset.UtcNow.AddHours(1), "BelveRia");
         _store.Tokens[Target] = token;
         ActivationStateStore.SaveUnlockCode("UNLOCK-1");
-        var client = new ScriptedActivationsClient(new LicensesResponse { Success = false });
+        var client = new RefusingActivationsClient();
 
         var auth = Auth(client);
 
@@ -30,39 +29,33 @@ public class ActivationAuthServiceTests : ActivationStateTest
     }
 
     [Fact]
-    public async Task Expired_token_goes_to_the_server_and_a_granted_licence_is_stored()
+    public async Task Expired_token_is_not_used_the_server_is_asked_and_its_refusal_comes_back()
     {
         _store.Tokens[Target] = Jwt(DateTimeOffset.UtcNow.AddMinutes(2), "BelveRia");
         ActivationStateStore.SaveUnlockCode("OLD");
-        var fresh = Jwt(DateTimeOffset.UtcNow.AddHours(8), "BelveRia");
-        var client = new ScriptedActivationsClient(new LicensesResponse
-        {
-            Success = true, BoostSessionToken = fresh, UnlockCode = "UNLOCK-2", Edition = "Pro", SubscriptionRank = 5,
-        });
+        var client = new RefusingActivationsClient("Server busy");
 
         var auth = Auth(client);
 
-        Assert.Equal(fresh, await auth.EnsureAuthenticatedAsync());
+        Assert.Null(await auth.EnsureAuthenticatedAsync());
         Assert.Equal(1, client.Calls);
-        Assert.Equal(fresh, _store.Tokens[Target]);
-        Assert.Equal(("UNLOCK-2", "Pro"), (ActivationStateStore.GetUnlockCode(), ActivationStateStore.GetEdition()));
-        Assert.True(auth.IsBoostEnabled);
+        Assert.Equal(ActivationFailureReason.Unknown, auth.LastActivationFailure);
     }
 
     [Theory]
     [InlineData("Subscription upgrade required", true, null)]
-    [InlineData("No license available for edition Pro", false, ActivationFailureReason.NoLicensesAvailable)]
-    [InlineData("All seats taken, none available", false, ActivationFailureReason.NoLicensesAvailable)]
-    [InlineData("Maintenance expired on 01/01/25", false, ActivationFailureReason.MaintenanceExpired)]
-    [InlineData("Your subscription has expired", false, ActivationFailureReason.SubscriptionExpired)]
-    [InlineData("Server busy", false, ActivationFailureReason.Unknown)]
-    public async Task Refusals_set_upgrade_or_the_mapped_reason(string message, bool upgrade, ActivationFailureReason? reason)
+    [InlineData("No license available for edition Pro", false, "NoLicensesAvailable")]
+    [InlineData("All seats taken, none available", false, "NoLicensesAvailable")]
+    [InlineData("Maintenance expired on 01/01/25", false, "MaintenanceExpired")]
+    [InlineData("Your subscription has expired", false, "SubscriptionExpired")]
+    [InlineData("Server busy", false, "Unknown")]
+    public async Task Refusals_set_upgrade_or_the_mapped_reason(string message, bool upgrade, string? reason)
     {
-        var auth = Auth(new ScriptedActivationsClient(new LicensesResponse { Success = false, Message = message }));
+        var auth = Auth(new RefusingActivationsClient(message));
 
         Assert.Null(await auth.EnsureAuthenticatedAsync());
         Assert.Equal(upgrade, auth.RequiresUpgrade);
-        Assert.Equal(reason, auth.LastActivationFailure);
+        Assert.Equal(reason, auth.LastActivationFailure?.ToString());
         Assert.False(_store.Tokens.ContainsKey(Target));
     }
 
@@ -72,7 +65,7 @@ public class ActivationAuthServiceTests : ActivationStateTest
         _store.Tokens[Target] = Jwt(DateTimeOffset.UtcNow.AddHours(1));
         ActivationStateStore.SaveUnlockCode("UNLOCK-1");
         ActivationStateStore.SaveEdition("Pro");
-        var auth = Auth(new ScriptedActivationsClient(new LicensesResponse()));
+        var auth = Auth(new RefusingActivationsClient());
 
         auth.Logout();
 

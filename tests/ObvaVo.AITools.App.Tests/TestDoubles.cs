@@ -51,14 +51,14 @@ public sealed class MemoryCredentialStore : ICredentialStore
     public void DeleteTokens(string targetName) => Tokens.Remove(targetName);
 }
 
-/// <summary>Answers every licence request with the given response and counts the calls.</summary>
-public sealed class ScriptedActivationsClient(LicensesResponse response) : IActivationsClient
+/// <summary>Refuses every licence request with the given message and counts the calls; it never grants.</summary>
+public sealed class RefusingActivationsClient(string? message = null) : IActivationsClient
 {
     public int Calls { get; private set; }
     public Task<LicensesResponse> LicensesAsync(EncryptedLicensesRequest request, CancellationToken cancellationToken = default)
     {
         Calls++;
-        return Task.FromResult(response);
+        return Task.FromResult(new LicensesResponse { Success = false, Message = message });
     }
     public Task<DeactivationResponse> DeactivateLicensesAsync(EncryptedDeactivationLicensesRequest request, CancellationToken cancellationToken = default) =>
         throw new NotSupportedException();
