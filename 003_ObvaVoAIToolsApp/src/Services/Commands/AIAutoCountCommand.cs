@@ -86,7 +86,7 @@ public class AIAutoCountCommand(
         while (true)
         {
             // The pick blocks until the user has drawn the box in ObvaVo, so it runs off the UI thread.
-            var captured = await Task.Run(() => obvaVo.CaptureReferenceRegion("count"));
+            var captured = await Task.Run(() => obvaVo.CaptureReferenceRegion("Draw a box around one symbol to count"));
             if (captured is null)
             {
                 _logger.LogInformation("No reference region was selected");
@@ -199,7 +199,13 @@ public class AIAutoCountCommand(
 
             var pageIndex = obvaVo.GetPdfPageIndex(page.Guid);
             var (cachedFileId, dims) = PageImageConverter.CheckCache(page.Guid, page.ImagePath, pageIndex, obvaVo);
-            var fileId = cachedFileId != null && await fileService.GetFileDetailsAsync(cachedFileId) != null ? cachedFileId : null;
+            string? fileId = null;
+            if (cachedFileId != null)
+            {
+                // A cached id the service can no longer answer for counts as gone: the page is uploaded again.
+                try { fileId = await fileService.GetFileDetailsAsync(cachedFileId) != null ? cachedFileId : null; }
+                catch (Exception ex) { _logger.LogWarning(ex, "Cached file {FileId} no longer exists, re-uploading page {PageGuid}", cachedFileId, page.Guid); }
+            }
             if (fileId is null)
             {
                 var jpegPath = await Task.Run(() => MakePageJpeg(page.ImagePath, pageIndex, dims));
