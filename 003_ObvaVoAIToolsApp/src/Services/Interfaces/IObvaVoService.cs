@@ -180,10 +180,9 @@ public interface IObvaVoService
     List<PageEntry> LoadJobPages();
 
     /// <summary>
-    /// Returns (guid, name, color) tuples for every Count item in the current job.
-    /// Drives display-name resolution for BackOut items; without this, the first-attempt
-    /// link often timed out because FindTakeoffItemByDisplayName worked off a stale
-    /// job snapshot in the API process.
+    /// Returns (guid, name, color) tuples for every Count item in the current job, read from
+    /// the job's Takeoff Data.xml files; Color is the raw property string or null. Auto Count
+    /// offers these as the existing items a count can be added to.
     /// </summary>
     List<(string Guid, string Name, string? Color)> GetAllCountItems();
 
@@ -315,24 +314,17 @@ public interface IObvaVoService
     void RestoreDefaultMarkupColor();
 
     /// <summary>
-    /// Captures the area around the selected reference section, with the selected
-    /// geometry rendered with a bright red border and a red dot at the measurement
-    /// point. Used by Format Bookmark to give BelveRia a
-    /// visual referent for the user's selection.
+    /// Lets the user draw a rectangle on the current page and crops that region of the page
+    /// image into a temporary JPEG. Auto Count uses it as the reference symbol.
     ///
-    /// Returns null when the reference cannot be used:
-    ///   - No markup section(s) selected on the active page
-    ///   - toolHint is not "linear" or "area" (count-only references are rejected)
-    ///   - Multiple sections of different types selected
-    ///   - Selection is a count item (Negative Area etc. also rejected)
-    ///   - ObvaVo internal capture failure (page lock, etc.)
+    /// Returns null when the drawing is cancelled or the rectangle is empty or lies off the
+    /// page image.
     ///
-    /// On success returns (pngPath, boundingBoxNormalized, image) where the bounding
-    /// box is the selection's [Left, Top, Right, Bottom] as 0..1 fractions of
-    /// the captured image dimensions (independent of original page dimensions).
+    /// On success returns (jpegPath, bbox, image) where bbox is the rectangle's
+    /// (center_x, center_y, width, height) as 0..1 fractions of the page dimensions and
+    /// image is the whole page image the crop was taken from.
     /// </summary>
-    /// <param name="toolHint">"linear" to reference a linear markup, "area" for
-    /// an area markup. Any other value, or null, skips reference capture.</param>
+    /// <param name="toolHint">The instruction ObvaVo shows the user while the rectangle is drawn.</param>
     (string ImagePath, System.Collections.Generic.List<double> BBox, BitmapSource SourceImage)? CaptureReferenceRegion(string toolHint);
 
     // ==========================================
