@@ -16,14 +16,9 @@ internal sealed class ApiConnection : IDisposable
     internal static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly HttpClient _http;
-    private readonly bool _ownsHttp;
     private string? _token;
 
-    internal ApiConnection(HttpClient http, bool ownsHttp)
-    {
-        _http = http;
-        _ownsHttp = ownsHttp;
-    }
+    internal ApiConnection(HttpClient http) => _http = http;
 
     /// <summary>
     /// A base URL without a trailing slash would drop its last path segment when routes are
@@ -99,8 +94,5 @@ internal sealed class ApiConnection : IDisposable
         return new BelveRiaApiException(string.IsNullOrWhiteSpace(body) ? prefix : $"{prefix}: {body}", response.StatusCode);
     }
 
-    public void Dispose()
-    {
-        if (_ownsHttp) _http.Dispose();
-    }
+    public void Dispose() => _http.Dispose();
 }

@@ -32,10 +32,7 @@ public sealed class BoostClient : IBoostClient
 {
     private readonly ApiConnection _api;
 
-    /// <summary>Uses the caller's HttpClient (its BaseAddress is the API root) and leaves it open on dispose.</summary>
-    public BoostClient(HttpClient httpClient) => _api = new ApiConnection(httpClient, ownsHttp: false);
-
-    public BoostClient(string baseUrl) => _api = new ApiConnection(ApiConnection.CreateHttpClient(baseUrl), ownsHttp: true);
+    public BoostClient(string baseUrl) => _api = new ApiConnection(ApiConnection.CreateHttpClient(baseUrl));
 
     public void SetBearerToken(string token) => _api.SetBearerToken(token);
 

@@ -17,10 +17,7 @@ public sealed class CountAnythingClient : ICountAnythingClient
 {
     private readonly ApiConnection _api;
 
-    /// <summary>Uses the caller's HttpClient (its BaseAddress is the API root) and leaves it open on dispose.</summary>
-    public CountAnythingClient(HttpClient httpClient) => _api = new ApiConnection(httpClient, ownsHttp: false);
-
-    public CountAnythingClient(string baseUrl) => _api = new ApiConnection(ApiConnection.CreateHttpClient(baseUrl), ownsHttp: true);
+    public CountAnythingClient(string baseUrl) => _api = new ApiConnection(ApiConnection.CreateHttpClient(baseUrl));
 
     public void SetBearerToken(string token) => _api.SetBearerToken(token);
 

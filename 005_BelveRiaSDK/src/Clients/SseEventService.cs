@@ -22,13 +22,9 @@ public sealed class SseEventService : ISseEventService
 {
     private readonly ApiConnection _api;
 
-    /// <summary>Uses the caller's HttpClient (its BaseAddress is the API root) and leaves it open on
-    /// dispose. Its Timeout bounds a whole stream, so it should be long or infinite.</summary>
-    public SseEventService(HttpClient httpClient) => _api = new ApiConnection(httpClient, ownsHttp: false);
-
-    /// <summary>A stream lasts as long as its job, so the owned HttpClient has no timeout.</summary>
+    /// <summary>A stream lasts as long as its job, so the HttpClient has no timeout.</summary>
     public SseEventService(string baseUrl)
-        => _api = new ApiConnection(ApiConnection.CreateHttpClient(baseUrl, Timeout.InfiniteTimeSpan), ownsHttp: true);
+        => _api = new ApiConnection(ApiConnection.CreateHttpClient(baseUrl, Timeout.InfiniteTimeSpan));
 
     public void SetBearerToken(string token) => _api.SetBearerToken(token);
 
@@ -40,9 +36,11 @@ public sealed class SseEventService : ISseEventService
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
 
         // SseEventType has no string converter, so the frame name is matched here; frames with
-        // other names (keep-alives, "message") are skipped.
+        // other names (keep-alives, "message") are skipped. The name must equal a member's name,
+        // as Enum.TryParse alone would also take "0" or "progress,result".
         var parser = SseParser.Create(stream, (eventType, data) =>
             Enum.TryParse<SseEventType>(eventType, ignoreCase: true, out var type)
+                && string.Equals(type.ToString(), eventType, StringComparison.OrdinalIgnoreCase)
                 ? Parse(type, data)
                 : null);
 
