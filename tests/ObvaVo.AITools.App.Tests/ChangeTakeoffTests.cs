@@ -49,7 +49,7 @@ public sealed class ChangeTakeoffTests : IDisposable
 
     [Theory]
     [InlineData("Floors", false, true, "Moved 1 selected section(s) to 'Floors'.", "Floors:a,c|Walls:b,Note")]
-    [InlineData("Floors", true, false, "Merged into 'Floors'.", "Floors:a,b,c,Note")]
+    [InlineData("Floors", true, false, "Merged into 'Floors'.", "Floors:a,b,c")]
     [InlineData("Floors", false, false, "Copied sections to 'Floors'.", "Floors:a,b,c|Walls:a,b,Note")]
     [InlineData("Brick Wall", true, false, "Replaced with 'Brick Wall'.", "Brick Wall:a,b,Note|Floors:c")]
     [InlineData("Brick Wall", false, false, "Added 'Brick Wall' alongside the original.", "Brick Wall:a,b|Floors:c|Walls:a,b,Note")]

@@ -99,8 +99,9 @@ public class ChangeTakeoffOrchestrator
         var copied = onlySectionGuids is not null
             ? _obvaVo.ReplicateSectionsByGuids(onlySectionGuids, targetGuid)
             : _obvaVo.ReplicateSectionsFromItem(sourceGuid, targetGuid);
-        // The original's other children would be lost with it, so they follow it first.
-        if (copied >= 0 && onlySectionGuids is null && deleteOriginalItem)
+        // The original's other children would be lost with it, so they follow it into the new
+        // item first; merging into an existing item takes the sections only.
+        if (copied >= 0 && fromTemplate && onlySectionGuids is null && deleteOriginalItem)
         {
             copied = _obvaVo.CopyNonSectionChildren(sourceGuid, targetGuid);
         }
