@@ -16,23 +16,19 @@ namespace FileService.SDK.Services;
 /// </summary>
 public class FileServiceClient : IFileServiceClient, IDisposable
 {
+    private static readonly TimeSpan ScanTimeout = TimeSpan.FromMinutes(5);
+
     private readonly HttpClient _httpClient;
-    private readonly bool _ownsHttpClient;
     private readonly ILogger<FileServiceClient> _logger;
     private readonly TimeSpan _pollInterval;
-    private readonly TimeSpan _scanTimeout;
     private volatile string? _token;
 
-    public FileServiceClient(string baseUrl, HttpClient? httpClient = null, ILogger<FileServiceClient>? logger = null,
-        TimeSpan? pollInterval = null, TimeSpan? scanTimeout = null)
+    public FileServiceClient(string baseUrl, ILogger<FileServiceClient>? logger = null, TimeSpan? pollInterval = null)
     {
-        _ownsHttpClient = httpClient == null;
-        _httpClient = httpClient ?? new HttpClient();
         // The trailing slash keeps the base URL's last path segment when routes are resolved against it.
-        _httpClient.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        _httpClient = new HttpClient { BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/") };
         _logger = logger ?? NullLogger<FileServiceClient>.Instance;
         _pollInterval = pollInterval ?? TimeSpan.FromSeconds(1);
-        _scanTimeout = scanTimeout ?? TimeSpan.FromMinutes(5);
     }
 
     public void SetBearerToken(string token) => _token = token;
@@ -66,7 +62,7 @@ public class FileServiceClient : IFileServiceClient, IDisposable
 
     public async Task<bool> WaitForCleanAsync(string fileId)
     {
-        var deadline = DateTime.UtcNow + _scanTimeout;
+        var deadline = DateTime.UtcNow + ScanTimeout;
         while (true)
         {
             var details = await GetFileDetailsAsync(fileId)
@@ -77,7 +73,7 @@ public class FileServiceClient : IFileServiceClient, IDisposable
                 return details.ScanStatus == FileDetails.ScanClean;
             }
             if (DateTime.UtcNow >= deadline)
-                throw new TimeoutException($"The virus scan of file {fileId} gave no verdict within {_scanTimeout}.");
+                throw new TimeoutException($"The virus scan of file {fileId} gave no verdict within {ScanTimeout}.");
             await Task.Delay(_pollInterval);
         }
     }
@@ -101,10 +97,5 @@ public class FileServiceClient : IFileServiceClient, IDisposable
         }
     }
 
-    public void Dispose()
-    {
-        if (_ownsHttpClient)
-            _httpClient.Dispose();
-        GC.SuppressFinalize(this);
-    }
+    public void Dispose() => _httpClient.Dispose();
 }
