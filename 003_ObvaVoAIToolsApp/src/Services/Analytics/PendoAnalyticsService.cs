@@ -21,9 +21,9 @@ public sealed partial class PendoAnalyticsService : IPendoAnalyticsService
 
     private sealed record VisitorContext(string VisitorId, string? AccountId);
 
-    public PendoAnalyticsService(string analyticsBaseUrl, HttpClient? httpClient = null, ILogger<PendoAnalyticsService>? logger = null)
+    public PendoAnalyticsService(string analyticsBaseUrl, ILogger<PendoAnalyticsService>? logger = null)
     {
-        _http = httpClient ?? new HttpClient();
+        _http = new HttpClient();
         _trackUri = new Uri(analyticsBaseUrl.TrimEnd('/') + PendoConfig.TrackEventPath);
         _logger = logger ?? NullLogger<PendoAnalyticsService>.Instance;
     }
