@@ -1,15 +1,7 @@
 namespace ObvaVo.AITools.App.Services;
 
-/// <summary>Raised, or its message shown, when ObvaVo is in the middle of something and cannot take a request.</summary>
+/// <summary>Holds the message shown when ObvaVo is in the middle of something and cannot take a request.</summary>
 public sealed class PluginBusyException : Exception
 {
     public const string DefaultMessage = "ObvaVo is busy. Finish what you are doing in ObvaVo and try again.";
-
-    public PluginBusyException() : base(DefaultMessage)
-    {
-    }
-
-    public PluginBusyException(string message) : base(message)
-    {
-    }
 }
