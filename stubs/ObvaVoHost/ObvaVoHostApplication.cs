@@ -192,9 +192,10 @@ public class ObvaVoHostApplication
 
     public void EndUpdate() => UpdateDepth--;
 
-    public void BeginFormulaUpdate() => FormulaUpdateDepth++;
+    /// <summary>No formulas are evaluated here, so the bracket has nothing to hold back.</summary>
+    public void BeginFormulaUpdate() { }
 
-    public void EndFormulaUpdate() => FormulaUpdateDepth--;
+    public void EndFormulaUpdate() { }
 
     public string? GetEncryptedCustomerForActivation() => _encryptedCustomer;
 
@@ -217,9 +218,6 @@ public class ObvaVoHostApplication
 
     /// <summary>Open BeginUpdate brackets; 0 when every BeginUpdate was matched.</summary>
     public int UpdateDepth { get; private set; }
-
-    /// <summary>Open BeginFormulaUpdate brackets.</summary>
-    public int FormulaUpdateDepth { get; private set; }
 
     /// <summary>Names of the change groups posted so far, in order ("" for a post with no group).</summary>
     public IReadOnlyList<string> PostedChangeGroups => _postedChangeGroups;

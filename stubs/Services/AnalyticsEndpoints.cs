@@ -1,6 +1,6 @@
 // Stand-in for the analytics collector: POST pendo/data/track takes one track event as the app's
-// analytics service sends it (type "track", a snake_case event name, a visitor id) and keeps it in
-// memory; GET pendo/data/track lists what was received, so a run can see what the app reported.
+// analytics service sends it (type "track", a snake_case event name, a visitor id), keeps it in
+// memory and answers the event name and the count received so far.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -26,7 +26,5 @@ public static class AnalyticsEndpoints
             received.Enqueue(body.Clone());
             return Results.Json(new { received = eventName, count = received.Count });
         });
-
-        app.MapGet("pendo/data/track", () => Results.Json(received.ToArray()));
     }
 }

@@ -5,8 +5,6 @@ namespace NetSparkleUpdater;
 /// <summary>One update offered by an appcast: its version and the installer to download.</summary>
 public class AppCastItem
 {
-    public string Title { get; set; } = string.Empty;
-
     /// <summary>The version the installer brings, as the feed writes it (e.g. "1.4.0" or "1.4.0-beta.1").</summary>
     public string Version { get; set; } = string.Empty;
 

@@ -7,10 +7,10 @@ namespace NetSparkleUpdater.AppCastHandlers;
 /// </summary>
 public class SemVerLike
 {
-    public string Version { get; }
-    public string AllSuffixes { get; }
+    private string Version { get; }
+    private string AllSuffixes { get; }
 
-    public SemVerLike(string? version, string? allSuffixes)
+    private SemVerLike(string? version, string? allSuffixes)
     {
         Version = version ?? string.Empty;
         AllSuffixes = allSuffixes ?? string.Empty;

@@ -7,7 +7,7 @@ namespace NetSparkleUpdater.AppCastHandlers;
 /// <summary>Reads a Sparkle RSS appcast into <see cref="AppCastItem"/>s.</summary>
 public class XMLAppCastGenerator
 {
-    public static readonly XNamespace SparkleNamespace = "http://www.andymatuschak.org/xml-namespaces/sparkle";
+    private static readonly XNamespace SparkleNamespace = "http://www.andymatuschak.org/xml-namespaces/sparkle";
 
     /// <summary>
     /// Each &lt;item&gt; becomes one AppCastItem. The version is the item's sparkle:version element or,
@@ -29,7 +29,6 @@ public class XMLAppCastGenerator
 
             appCast.Items.Add(new AppCastItem
             {
-                Title = item.Element("title")?.Value ?? string.Empty,
                 Version = version?.Trim() ?? string.Empty,
                 DownloadLink = enclosure?.Attribute("url")?.Value ?? string.Empty,
                 DownloadSignature = enclosure?.Attribute(SparkleNamespace + "signature")?.Value ?? string.Empty,
