@@ -8,9 +8,9 @@ namespace StubServices;
 public static class BelveRiaImages
 {
     /// <summary>
-    /// Where the stand-in reads images a request names by file service id. The real API fetches
-    /// them from the file service; in-process the file service stand-in's store is consulted
-    /// through this, set when that store is mapped. Unknown ids give null.
+    /// Where the stand-in reads images a request names by file service id: the file service
+    /// stand-in's store, as the real API fetches them from the file service. Settable so images
+    /// that were never uploaded can be served. Unknown ids give null.
     /// </summary>
     public static Func<string, byte[]?> FileContent { get; set; } = FileServiceEndpoints.Content;
 

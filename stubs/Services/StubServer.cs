@@ -16,7 +16,7 @@ public static class StubServer
         return app;
     }
 
-    /// <summary>Starts the stand-in in-process on a free loopback port; tests read the address from <c>app.Urls</c>.</summary>
+    /// <summary>Starts the stand-in in-process on a free loopback port; tests read the address with <see cref="BaseUrl"/>.</summary>
     public static async Task<WebApplication> StartAsync()
     {
         var app = Build(["--urls", "http://127.0.0.1:0"]);

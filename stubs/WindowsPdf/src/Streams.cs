@@ -1,6 +1,6 @@
-// Stands in for Windows.Storage.Streams.InMemoryRandomAccessStream (Seek) and the
-// System.IO.WindowsRuntimeStreamExtensions.AsStreamForRead extension off Windows: an in-memory
-// stream that PdfPage renders into and BitmapDecoder/BitmapEncoder read and write.
+// Stands in for Windows.Storage.Streams.InMemoryRandomAccessStream (Seek) off Windows: an
+// in-memory stream that PdfPage renders into and BitmapDecoder/BitmapEncoder read and write
+// (AsStreamForRead is in StreamExtensions.cs).
 namespace Windows.Storage.Streams;
 
 /// <summary>An in-memory stream with a read/write position, as WinRT's is.</summary>

@@ -55,8 +55,7 @@ public enum ShapeTypes
     Pentagon,
     Octagon,
     /// <summary>
-    /// Default to Guard are linear wall tags; All means no wall filter and is not sent. Line and
-    /// DummyDesignQuery are count shapes.
+    /// Default to Guard are linear wall tags; Line and DummyDesignQuery are count shapes.
     /// </summary>
     Default,
     Fence,
