@@ -46,9 +46,13 @@ public class PdfRendererProgramTests : IDisposable
         var start = new ProcessStartInfo(RendererPath()) { RedirectStandardError = true };
         foreach (var a in args) start.ArgumentList.Add(a);
         using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, error);
+        var error = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(60_000))
+        {
+            process.Kill(entireProcessTree: true);
+            Assert.Fail("PdfRenderer did not exit within 60 s.");
+        }
+        return (process.ExitCode, error.Result);
     }
 
     /// <summary>The program built by the project reference, in the tests' own configuration.</summary>
