@@ -59,7 +59,9 @@ public class AIAutoScaleCommand(
         IReadOnlyList<PageOutcome> outcomes;
         try
         {
-            (results, outcomes) = await DetectWithProgressAsync(authToken, selectedPages);
+            // Many pages run behind ai-takeoff's cancellable progress dialog.
+            (results, outcomes) = await DetectScalesAsync(authToken, selectedPages,
+                submissions => AITakeoffCommand.AnalyzePagesAsync(takeoffService, notifications, obvaVo, authToken, submissions));
         }
         catch (OperationCanceledException)
         {
@@ -102,10 +104,12 @@ public class AIAutoScaleCommand(
     /// <summary>
     /// Sends the pages asking for the scale only and gives one result per page: its scale, or the
     /// error its analysis failed with. The outcomes are returned as well because applying a scale
-    /// goes through the project the API returned.
+    /// goes through the project the API returned. <paramref name="submit"/> sends the pages (the
+    /// command shows its progress dialog there); without it they go straight to the service.
     /// </summary>
     internal async Task<(List<AutoScalePageResult> Results, IReadOnlyList<PageOutcome> Outcomes)> DetectScalesAsync(
-        string authToken, IReadOnlyList<PageEntry> pages, IProgress<int>? progress = null, CancellationToken cancellationToken = default)
+        string authToken, IReadOnlyList<PageEntry> pages,
+        Func<IReadOnlyList<PageSubmission>, Task<IReadOnlyList<PageOutcome>>>? submit = null)
     {
         var submissions = pages
             .Where(p => !string.IsNullOrEmpty(p.ImagePath))
@@ -113,7 +117,7 @@ public class AIAutoScaleCommand(
                 obvaVo.GetPdfPageIndex(p.Guid), obvaVo.GetPageRotation(p.Guid)))
             .ToList();
 
-        var outcomes = await takeoffService.SubmitPagesAsync(authToken, submissions, progress, cancellationToken);
+        var outcomes = await (submit ?? (all => takeoffService.SubmitPagesAsync(authToken, all)))(submissions);
         var byPage = outcomes.ToDictionary(o => o.Page.PageGuid, StringComparer.OrdinalIgnoreCase);
 
         var results = pages.Select(p => byPage.GetValueOrDefault(p.Guid) switch
@@ -149,48 +153,5 @@ public class AIAutoScaleCommand(
         }
 
         return applied;
-    }
-
-    /// <summary>
-    /// A single page runs behind the busy notification; many pages run behind the cancellable
-    /// progress dialog, whose cancel (or close) throws <see cref="OperationCanceledException"/>.
-    /// </summary>
-    private async Task<(List<AutoScalePageResult> Results, IReadOnlyList<PageOutcome> Outcomes)> DetectWithProgressAsync(
-        string authToken, IReadOnlyList<PageEntry> pages)
-    {
-        var total = pages.Count(p => !string.IsNullOrEmpty(p.ImagePath));
-        if (total <= 1)
-        {
-            notifications.ShowInfo($"Detecting the scale of {total} page(s)…");
-            return await DetectScalesAsync(authToken, pages);
-        }
-
-        using var cts = new CancellationTokenSource();
-        var progressViewModel = new AITakeoffProgressViewModel(total, cts.Cancel);
-        var progressDialog = new AITakeoffProgressDialog(progressViewModel);
-        progressDialog.SetOwnerFromHandle(obvaVo.ResolvedWindowHandle);
-
-        // Set before the programmatic Close so only a user's close counts as a cancel.
-        var runFinished = false;
-        progressDialog.Closed += (_, _) =>
-        {
-            if (!runFinished && progressViewModel.CancelCommand.CanExecute(null))
-                progressViewModel.CancelCommand.Execute(null);
-        };
-
-        progressDialog.Show();
-        notifications.Dismiss();
-
-        try
-        {
-            // Created on the UI thread so the view model is updated there.
-            var progress = new Progress<int>(progressViewModel.ReportCompleted);
-            return await DetectScalesAsync(authToken, pages, progress, cts.Token);
-        }
-        finally
-        {
-            runFinished = true;
-            progressDialog.Close();
-        }
     }
 }

@@ -182,7 +182,7 @@ public class AITakeoffCommand(
         IReadOnlyList<PageOutcome> outcomes;
         try
         {
-            outcomes = await AnalyzePagesAsync(authToken, submissions);
+            outcomes = await AnalyzePagesAsync(takeoffService, notifications, obvaVo, authToken, submissions);
         }
         catch (OperationCanceledException)
         {
@@ -333,7 +333,8 @@ public class AITakeoffCommand(
     /// pages run concurrently behind a cancellable progress dialog. A cancelled run throws
     /// <see cref="OperationCanceledException"/> for the caller to handle.
     /// </summary>
-    private async Task<IReadOnlyList<PageOutcome>> AnalyzePagesAsync(
+    internal static async Task<IReadOnlyList<PageOutcome>> AnalyzePagesAsync(
+        AITakeoffService takeoffService, INotificationService notifications, IObvaVoService obvaVo,
         string authToken, IReadOnlyList<PageSubmission> submissions)
     {
         // A single page gets no progress dialog and no cancellation token, so it cannot be
