@@ -28,7 +28,7 @@ public class ActivationsRestClientTests(StubServerFixture server) : IClassFixtur
         using var client = Client();
         var reply = await client.LicensesAsync(Licenses());
         Assert.False(reply.Success);
-        Assert.Equal("No license available for edition Professional on computer PC-42.", reply.Message);
+        Assert.Equal("No license available for this edition.", reply.Message);
     }
 
     [Fact]
@@ -40,7 +40,7 @@ public class ActivationsRestClientTests(StubServerFixture server) : IClassFixtur
             EncryptedCustomer = "cust", EncryptedPin = "pin", ComputerID = "PC-42", Version = "11.0", EncryptedUnlockCode = "code", Date = "01/02/26"
         });
         Assert.False(reply.Success);
-        Assert.Equal("No activation found for computer PC-42.", reply.Message);
+        Assert.Equal("No activation found for this computer.", reply.Message);
     }
 
     [Fact]
