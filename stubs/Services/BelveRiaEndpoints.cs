@@ -1,5 +1,5 @@
 // Stand-in for the BelveRia AI API, on the routes BelveRia.SDK's BoostClient, CountAnythingClient
-// and SseEventService document (only those the program calls). Every answer is computed from the
+// and SseEventService call. Every answer is computed from the
 // request: the page image's size and the options asked for (BelveRiaImages), the files and sheet
 // names listed, the reference box. An image it cannot read (not a PNG or JPEG, or a file id the
 // file service does not hold) fails its job with the reason. Jobs finish when they are created;
@@ -172,7 +172,7 @@ public static class BelveRiaEndpoints
                 return Invalid("ref_coords", "Expected (cx, cy, w, h), each within 0..1, with w and h above 0", "value_error");
 
             var refImage = body.TryGetProperty("ref_img", out var ri) ? ri.GetString() ?? "" : "";
-            var crop = BelveRiaImages.FileContent(refImage) is { } refBytes ? BelveRiaImages.Size(refBytes) : null;
+            var reference = BelveRiaImages.FileContent(refImage) is { } refBytes ? BelveRiaImages.Size(refBytes) : null;
             var includeText = body.TryGetProperty("include_text", out var it) && it.ValueKind == JsonValueKind.True;
             var bulkId = Guid.NewGuid().ToString();
 
@@ -180,7 +180,7 @@ public static class BelveRiaEndpoints
             {
                 var sseId = Guid.NewGuid().ToString();
                 var size = BelveRiaImages.FileContent(plan) is { } bytes ? BelveRiaImages.Size(bytes) : null;
-                var matches = size is { } s ? BelveRiaImages.Matches(s.Width, s.Height, crop, box, includeText) : [];
+                var matches = size is { } s ? BelveRiaImages.Matches(s.Width, s.Height, reference, box, includeText) : [];
                 var error = size == null ? $"Plan image {plan} is missing or not an image." : null;
                 var child = new
                 {

@@ -125,14 +125,15 @@ public static class BelveRiaImages
         : new { floatValue = 100.0, isMetric = true, scale = "1:100" };
 
     /// <summary>
-    /// Matches of the reference symbol on a plan: boxes of the symbol's size (the crop's pixel
-    /// size on this plan, or the reference box's when the crop is unreadable) repeated along the
-    /// reference box's row every two box widths, wherever they fit on the page.
+    /// Matches of the reference symbol on a plan: boxes of the symbol's size (the box within the
+    /// reference image, in pixels, taken onto this plan; the box as it is when the reference image
+    /// is unreadable) repeated along the reference box's row every two box widths, wherever they
+    /// fit on the page.
     /// </summary>
-    public static List<object> Matches(int w, int h, (int Width, int Height)? crop, double[] box, bool includeText)
+    public static List<object> Matches(int w, int h, (int Width, int Height)? reference, double[] box, bool includeText)
     {
-        double bw = crop is { } c ? Math.Min(1, (double)c.Width / w) : box[2];
-        double bh = crop is { } d ? Math.Min(1, (double)d.Height / h) : box[3];
+        double bw = reference is { } c ? Math.Min(1, box[2] * c.Width / w) : box[2];
+        double bh = reference is { } d ? Math.Min(1, box[3] * d.Height / h) : box[3];
         var list = new List<object>();
         var step = 2 * bw;
         if (step <= 0) return list;

@@ -2,6 +2,7 @@ using BelveRia.SDK.Clients;
 using BelveRia.SDK.Models.Common;
 using FileService.SDK.Services;
 using ObvaVo.API.Implementation;
+using ObvaVo.AITools.App.Helpers;
 using ObvaVo.AITools.App.Models;
 using ObvaVo.AITools.App.Services;
 using ObvaVo.AITools.App.Services.Commands;
@@ -11,13 +12,14 @@ using StubServices;
 namespace ObvaVo.AITools.App.Tests;
 
 /// <summary>
-/// ai-autocount's counting work past the licence gate (a token the test makes) on the AI API and
-/// file service stand-ins and the host stand-in: a landscape and a portrait plan, and a page whose
-/// image the AI cannot read.
+/// ai-autocount's counting work past the licence gate (called directly with a plain bearer string)
+/// on the AI API and file service stand-ins and the host stand-in: a landscape and a portrait plan,
+/// and a page whose image the AI cannot read. The pages hold the file ids an earlier run uploaded
+/// (turning a PNG or PDF page into a JPEG needs the WPF codecs, which Linux lacks).
 /// </summary>
 public sealed class AutoCountTests : IAsyncLifetime, IDisposable
 {
-    // The reference box (cx, cy, w, h); the crop is a 100×50 image.
+    // The reference box (cx, cy, w, h), drawn on the first page (2000×1000).
     private static readonly double[] Box = [0.3, 0.4, 0.05, 0.05];
 
     private readonly string _jobFolder = Directory.CreateTempSubdirectory("autocount").FullName;
@@ -27,7 +29,6 @@ public sealed class AutoCountTests : IAsyncLifetime, IDisposable
     private ObvaVoService _obvaVo = null!;
     private AIAutoCountCommand _command = null!;
     private List<PageEntry> _pages = null!;
-    private string _crop = "";
 
     public async Task InitializeAsync()
     {
@@ -36,26 +37,22 @@ public sealed class AutoCountTests : IAsyncLifetime, IDisposable
         _host.AddPage("A1.01", 2000, 1000);
         _host.AddPage("A1.02", 1200, 1600);
         _host.AddPage("A1.03", image: "not an image"u8.ToArray());
-        _host.AddPage("Crop", 100, 50);
         _obvaVo = new ObvaVoService(new ObvaVoApplication(_host));
-        var all = _obvaVo.LoadJobPages();
-        _crop = all.Single(p => p.Name == "Crop").ImagePath!;
-        _pages = all.Where(p => p.Name != "Crop").ToList();
+        _pages = _obvaVo.LoadJobPages();
 
         var url = _server.BaseUrl();
-        _command = new AIAutoCountCommand(_obvaVo, new ObvaVoTransactions(_obvaVo, _ui, _ui),
-            new FileServiceClient(url, pollInterval: TimeSpan.FromMilliseconds(20)), new CountAnythingClient(url),
-            new SseEventService(url), _ui, null!)
-        {
-            // The host stand-in's page images are PNGs, which the AI stand-in reads as they are.
-            MakePageJpeg = (imagePath, _, _) => imagePath
-        };
+        var fileService = new FileServiceClient(url);
+        fileService.SetBearerToken("test-token");
+        foreach (var page in _pages)
+            PageImageConverter.PersistFileId(page.Guid, await fileService.UploadFileAsync(page.ImagePath!), page.ImagePath!, _obvaVo);
+        _command = new AIAutoCountCommand(_obvaVo, new ObvaVoTransactions(_obvaVo, _ui, _ui), fileService,
+            new CountAnythingClient(url), new SseEventService(url), _ui, null!);
     }
 
     [Fact]
     public async Task NewItem_GetsOneSectionPerMatchOnItsPage_ShapeAndColour_AndTheUnreadablePageIsReported()
     {
-        var result = await _command.CountAsync("test-token", _crop, Box, false, _pages, "Outlets", null, ShapeTypes.Oval, 255);
+        var result = await _command.CountAsync("test-token", _pages[0], Box, false, _pages, "Outlets", null, ShapeTypes.Oval, 255);
 
         var item = _host.GetItem(result.ItemGuid!)!;
         Assert.Equal(@"Job\Takeoff\Count\Outlets", item.FullPath());
@@ -87,7 +84,7 @@ public sealed class AutoCountTests : IAsyncLifetime, IDisposable
     {
         var existing = _host.AddItem(@"Job\Takeoff", "Count", "Sprinklers");
 
-        var result = await _command.CountAsync("test-token", _crop, Box, true, [_pages[1]], "", existing.GUID(), ShapeTypes.Square, 0);
+        var result = await _command.CountAsync("test-token", _pages[0], Box, true, [_pages[1]], "", existing.GUID(), ShapeTypes.Square, 0);
 
         Assert.Equal(existing.GUID(), result.ItemGuid);
         Assert.Equal(Matches(1200, 1600), existing.ChildCount());
@@ -95,7 +92,7 @@ public sealed class AutoCountTests : IAsyncLifetime, IDisposable
         Assert.Equal(existing.GUID(), Assert.Single(_obvaVo.GetAllCountItems()).Guid, StringComparer.OrdinalIgnoreCase);
     }
 
-    private static int Matches(int width, int height) => BelveRiaImages.Matches(width, height, (100, 50), Box, false).Count;
+    private static int Matches(int width, int height) => BelveRiaImages.Matches(width, height, (2000, 1000), Box, false).Count;
 
     public async Task DisposeAsync() => await _server.StopAsync();
 

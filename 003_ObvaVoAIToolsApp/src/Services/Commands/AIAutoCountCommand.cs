@@ -21,7 +21,7 @@ namespace ObvaVo.AITools.App.Services.Commands;
 /// <summary>
 /// Auto Count: the user boxes one symbol on the page, and every match of it on the chosen pages
 /// becomes a section of one Count item (a new one or an existing one), drawn in the chosen shape
-/// and colour. The reference crop and the page images go to the file service; the count-anything
+/// and colour. The page images, the one the box was drawn on among them, go to the file service; the count-anything
 /// job runs one event stream per page, so a page that fails costs only its own matches.
 /// </summary>
 public class AIAutoCountCommand(
@@ -51,13 +51,6 @@ public class AIAutoCountCommand(
     public string DisplayName => "Auto Count";
     public bool ClaimsAIToolSlot => true;
 
-    /// <summary>
-    /// Turns a page's source image into the JPEG that is uploaded (PDF pages through PdfRenderer).
-    /// Settable because the fallback converters need the WPF codecs, which exist only on Windows.
-    /// </summary>
-    internal Func<string, int, (int width, int height)?, string> MakePageJpeg { get; set; } =
-        (imagePath, pageIndex, dims) => PageImageConverter.GetJpegPath(imagePath, pageIndex, dims);
-
     public async Task<int> ExecuteAsync(string? authToken, string[] args)
     {
         var ownerWindow = obvaVo.ResolvedWindowHandle;
@@ -82,6 +75,7 @@ public class AIAutoCountCommand(
         AutoCountViewModel viewModel;
         string referencePath;
         List<double> referenceBox;
+        PageEntry referencePage;
         List<PageEntry> jobPages = [];
         while (true)
         {
@@ -94,6 +88,8 @@ public class AIAutoCountCommand(
             }
 
             (referencePath, referenceBox, _) = captured.Value;
+            // The box is normalised to the page it was drawn on, so that page is the reference image; the crop is only the preview.
+            referencePage = new PageEntry(obvaVo.CurrentPageId, "the reference page", obvaVo.CurrentPageFilePath);
             viewModel = new AutoCountViewModel { ScreenshotPath = referencePath };
             viewModel.LoadExistingItems(obvaVo.GetAllCountItems()
                 .Select(c => new ExistingCountItem { Guid = c.Guid, Name = c.Name, Color = ToColor(c.Color) })
@@ -134,7 +130,7 @@ public class AIAutoCountCommand(
 
         try
         {
-            var result = await CountAsync(authToken ?? string.Empty, referencePath, referenceBox, viewModel.MatchLabel,
+            var result = await CountAsync(authToken ?? string.Empty, referencePage, referenceBox, viewModel.MatchLabel,
                 pages, viewModel.Title, viewModel.SelectedExistingItemGuid, viewModel.SelectedShape, viewModel.GetDelphiColor());
 
             analytics.TrackEvent("Boost | Auto Count", new Dictionary<string, object>
@@ -162,17 +158,18 @@ public class AIAutoCountCommand(
 
     /// <summary>
     /// The counting work, from the reference box and the chosen pages to the Count item: uploads
-    /// the crop and each page's image (reusing a page's cached file id while the service still
-    /// has it), asks count-anything for matches, awaits each page's job, then in one transaction
+    /// each page's image and the reference page's (reusing a page's cached file id while the
+    /// service still has it, and a plan page's id for the reference page), asks count-anything for matches, awaits each page's job, then in one transaction
     /// writes one section per match at its centre on its page into the new or the existing item,
     /// with the shape and colour applied, and tells the user the count. A page whose job fails is
     /// named in the message and in <see cref="AutoCountResult.FailedPages"/>; the run fails only
     /// when no page could be counted.
     /// </summary>
-    /// <param name="referenceBox">(cx, cy, w, h) of the box, normalised to the page the crop came from.</param>
+    /// <param name="referencePage">The page the box was drawn on.</param>
+    /// <param name="referenceBox">(cx, cy, w, h) of the box, normalised to <paramref name="referencePage"/>.</param>
     /// <param name="existingItemGuid">The Count item to add to; null creates one named <paramref name="title"/>.</param>
     /// <param name="delphiColor">Colour as blue * 65536 + green * 256 + red.</param>
-    internal async Task<AutoCountResult> CountAsync(string authToken, string referenceImagePath, IReadOnlyList<double> referenceBox,
+    internal async Task<AutoCountResult> CountAsync(string authToken, PageEntry referencePage, IReadOnlyList<double> referenceBox,
         bool matchLabel, IReadOnlyList<PageEntry> pages, string title, string? existingItemGuid, ShapeTypes shape, int delphiColor)
     {
         var jobId = obvaVo.CurrentJobId;
@@ -182,8 +179,6 @@ public class AIAutoCountCommand(
 
         var failedPages = new Dictionary<string, string>();
         var newFileIds = new List<string>();
-        var referenceFileId = await fileService.UploadFileAsync(referenceImagePath);
-        newFileIds.Add(referenceFileId);
 
         // File id → the page it shows, with the page size sections are scaled to.
         var planFiles = new Dictionary<string, (PageEntry Page, (int width, int height)? Dims)>();
@@ -197,28 +192,15 @@ public class AIAutoCountCommand(
                 continue;
             }
 
-            var pageIndex = obvaVo.GetPdfPageIndex(page.Guid);
-            var (cachedFileId, dims) = PageImageConverter.CheckCache(page.Guid, page.ImagePath, pageIndex, obvaVo);
-            string? fileId = null;
-            if (cachedFileId != null)
-            {
-                // A cached id the service can no longer answer for counts as gone: the page is uploaded again.
-                try { fileId = await fileService.GetFileDetailsAsync(cachedFileId) != null ? cachedFileId : null; }
-                catch (Exception ex) { _logger.LogWarning(ex, "Cached file {FileId} no longer exists, re-uploading page {PageGuid}", cachedFileId, page.Guid); }
-            }
-            if (fileId is null)
-            {
-                var jpegPath = await Task.Run(() => MakePageJpeg(page.ImagePath, pageIndex, dims));
-                fileId = await fileService.UploadFileAsync(jpegPath);
-                newFileIds.Add(fileId);
-                PageImageConverter.PersistFileId(page.Guid, fileId, page.ImagePath, obvaVo);
-            }
-
+            var (fileId, dims) = await PageFileAsync(page, newFileIds);
             planFiles[fileId] = (page, dims);
         }
 
         if (planFiles.Count == 0)
             throw new InvalidOperationException("None of the selected pages has an image.");
+
+        var referenceFileId = planFiles.FirstOrDefault(f => string.Equals(f.Value.Page.Guid, referencePage.Guid, StringComparison.OrdinalIgnoreCase)).Key
+                              ?? (await PageFileAsync(referencePage, newFileIds)).FileId;
 
         notifications.ShowInfo("Waiting for file scanning…");
         var verdicts = await Task.WhenAll(newFileIds.Select(fileService.WaitForCleanAsync));
@@ -293,6 +275,33 @@ public class AIAutoCountCommand(
             sections.Count, itemGuid, counted.Count);
         notifications.ShowSuccess($"Auto Count complete: {sections.Count} found on {counted.Count} page(s).{failureSuffix}");
         return new AutoCountResult(itemGuid, sections.Count, failedPages);
+    }
+
+    /// <summary>
+    /// The file service id of a page's JPEG, with the page size: the cached id while the service
+    /// still has it, else a new upload (added to <paramref name="newFileIds"/>) that is cached on the page.
+    /// </summary>
+    private async Task<(string FileId, (int width, int height)? Dims)> PageFileAsync(PageEntry page, List<string> newFileIds)
+    {
+        var imagePath = page.ImagePath ?? throw new InvalidOperationException($"{page.Name} has no image.");
+        var pageIndex = obvaVo.GetPdfPageIndex(page.Guid);
+        var (cachedFileId, dims) = PageImageConverter.CheckCache(page.Guid, imagePath, pageIndex, obvaVo);
+        if (cachedFileId != null)
+        {
+            // A cached id the service can no longer answer for counts as gone: the page is uploaded again.
+            try
+            {
+                if (await fileService.GetFileDetailsAsync(cachedFileId) != null)
+                    return (cachedFileId, dims);
+            }
+            catch (Exception ex) { _logger.LogWarning(ex, "Cached file {FileId} no longer exists, re-uploading page {PageGuid}", cachedFileId, page.Guid); }
+        }
+
+        var jpegPath = await Task.Run(() => PageImageConverter.GetJpegPath(imagePath, pageIndex, dims));
+        var fileId = await fileService.UploadFileAsync(jpegPath);
+        newFileIds.Add(fileId);
+        PageImageConverter.PersistFileId(page.Guid, fileId, imagePath, obvaVo);
+        return (fileId, dims);
     }
 
     /// <summary>
