@@ -176,12 +176,13 @@ public sealed class AITakeoffServiceTests(AIApiFixture api) : IClassFixture<AIAp
         Assert.Equal("9.5", _host.GetItem(@"Job\Takeoff\Walls\Linear")!.GetPropertyResultAsString(AITakeoffService.HeightProperty));
 
         // The stand-in labels its symbols Door, Sink, Toilet, ... in turn; Elevator is too far down
-        // the list for these pages, so only the chosen labels it found become items.
-        Assert.Equal(["Door", "Sink"], Children(@"Job\Takeoff\Count").Select(Name).Order());
-        foreach (var label in new[] { "Door", "Sink" })
+        // the list for these pages, so only the chosen labels it found become items, each in its category folder.
+        Assert.Null(_host.GetItem(@"Job\Takeoff\Other"));
+        foreach (var (folder, label) in new[] { ("Doors", "Door"), ("Plumbing Fixtures", "Sink") })
         {
-            var sections = Children($@"Job\Takeoff\Count\{label}", "Count Section");
-            Assert.Equal(bothPages, PagesOf($@"Job\Takeoff\Count\{label}", "Count Section"));
+            Assert.Equal([label], Children($@"Job\Takeoff\{folder}").Select(Name));
+            var sections = Children($@"Job\Takeoff\{folder}\{label}", "Count Section");
+            Assert.Equal(bothPages, PagesOf($@"Job\Takeoff\{folder}\{label}", "Count Section"));
             Assert.Equal(outcomes.Sum(o => o.Project!.Predictions.Count(p => p.Label == label)), sections.Sum(s => Points(s).Length));
         }
     }

@@ -333,8 +333,9 @@ public class AITakeoffService
     }
 
     /// <summary>
-    /// Count symbols whose label is among the names the user picked: one item per name, one
-    /// section per page with every symbol's centre and rotation. Other labels are dropped.
+    /// Count symbols whose label is among the names the user picked: one item per name, in its
+    /// category folder (Doors, Plumbing Fixtures, Other), one section per page with every symbol's
+    /// centre and rotation. Other labels are dropped.
     /// </summary>
     internal void PlanCountItems(IObvaVoService obvaVo, TakeoffPlanBuilder plan, ProjectResult project, string pageGuid,
         IReadOnlySet<string> selectedCountNames, int pageRotation = 0)
@@ -343,7 +344,7 @@ public class AITakeoffService
             .Where(p => p.ProcessType == ProcessType.Count && p.Label is not null && selectedCountNames.Contains(p.Label))
             .GroupBy(p => p.Label!, StringComparer.OrdinalIgnoreCase);
         foreach (var group in counts)
-            plan.GetOrCreateItem(group.Key, CountType, "Count").Sections.Add(Symbols(project, pageGuid, group, pageRotation));
+            plan.GetOrCreateItem(group.Key, CountType, CountShapeDefinitions.GetCategoryFolder(group.Key)).Sections.Add(Symbols(project, pageGuid, group, pageRotation));
     }
 
     /// <summary>
