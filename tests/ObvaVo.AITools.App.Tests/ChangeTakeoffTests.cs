@@ -9,7 +9,7 @@ using ObvaVoHost;
 namespace ObvaVo.AITools.App.Tests;
 
 /// <summary>
-/// change-takeoff past the licence gate (a token the test makes) over the host stand-in: the
+/// change-takeoff past the licence gate (called directly with a plain bearer string) over the host stand-in: the
 /// picker sees the job's items and the storages' templates of the selected class, and the swap
 /// leaves the job as the command's message says.
 /// </summary>
@@ -66,14 +66,17 @@ public sealed class ChangeTakeoffTests : IDisposable
         Assert.Equal(0, _host.UpdateDepth);
     }
 
-    [Fact]
-    public async Task TargetGoneWhileThePickerWasOpen_FailsWithItsError_AndChangesNothing_PickerListsOnlyTheClass()
+    [Theory]
+    [InlineData("Floors", true, "'Floors' no longer exists in this job.", "Walls:a,b,Note")]
+    [InlineData("Walls", false, "'Walls' is the item being changed; choose another item.", "Floors:c|Walls:a,b,Note")]
+    public async Task TargetGoneWhileThePickerWasOpen_OrTheItemItself_FailsWithItsError_AndChangesNothing_PickerListsOnlyTheClass(
+        string target, bool deleteWhileOpen, string error, string job)
     {
-        var exit = await Run("Floors", false, false, chosen => _host.GetItem(chosen.ItemGuid!)!.Delete());
+        var exit = await Run(target, true, false, chosen => { if (deleteWhileOpen) _host.GetItem(chosen.ItemGuid!)!.Delete(); });
 
         Assert.Equal((int)ExitCode.RequestFailed, exit);
-        Assert.Contains("error: 'Floors' no longer exists in this job.", _ui.Events);
-        Assert.Equal("Walls:a,b,Note", Job());
+        Assert.Contains("error: " + error, _ui.Events);
+        Assert.Equal(job, Job());
         Assert.Empty(_host.PostedChangeGroups);
         // Other classes and the folders left empty without them are not offered; a storage is
         // read only when expanded.

@@ -32,8 +32,9 @@ public class ChangeTakeoffOrchestrator
     /// <summary>
     /// With <paramref name="onlySectionGuids"/> those sections are moved (copied, then removed
     /// from their item). Otherwise all sections of the selected item are copied, and with
-    /// <paramref name="deleteOriginalItem"/> the original is deleted after its other children
-    /// were carried over, so nothing but the item itself is lost.
+    /// <paramref name="deleteOriginalItem"/> the original is deleted: a new item from a template
+    /// takes its other children first, while merging into an existing item carries the sections only.
+    /// The selected item itself is refused as the target.
     /// </summary>
     public Task<ChangeTakeoffResult> SwapAsync(
         SelectedTakeoffItem selection,
@@ -53,6 +54,12 @@ public class ChangeTakeoffOrchestrator
         if (!fromTemplate && (chosen.ItemGuid is null || !_obvaVo.TryResolveItem(chosen.ItemGuid)))
         {
             return Task.FromResult(new ChangeTakeoffResult(false, $"'{chosen.Name}' no longer exists in this job."));
+        }
+
+        // Into itself, its sections would be doubled, or the item deleted with "delete original".
+        if (!fromTemplate && string.Equals(chosen.ItemGuid!.Trim('{', '}'), selection.ItemGuid.Trim('{', '}'), StringComparison.OrdinalIgnoreCase))
+        {
+            return Task.FromResult(new ChangeTakeoffResult(false, $"'{chosen.Name}' is the item being changed; choose another item."));
         }
 
         try
