@@ -31,10 +31,15 @@ public static class ServiceConfiguration
         CodeEncryptor.PublicKeyPem = settings.LicenseServerPublicKey;
 
         var services = new ServiceCollection();
-        services.AddSingleton(settings);
         services.AddLogging(builder => builder.AddDebug().SetMinimumLevel(LogLevel.Information));
 
-        services.AddSingleton<IErrorReporter>(sp => new ErrorReporter(sp.GetService<ILogger<ErrorReporter>>()));
+        // Error dialogs are owned by the host window as the other dialogs are; an error raised
+        // while the host can't be reached still shows its dialog, unowned.
+        services.AddSingleton<IErrorReporter>(sp => new ErrorReporter(sp.GetService<ILogger<ErrorReporter>>(), () =>
+        {
+            try { return sp.GetService<IObvaVoService>()?.ResolvedWindowHandle ?? 0; }
+            catch { return 0; }
+        }));
         services.AddSingleton<ISingleInstanceService>(sp => new SingleInstanceService(sp.GetRequiredService<ILogger<SingleInstanceService>>()));
         services.AddSingleton<IParentProcessWatcher>(sp => new ParentProcessWatcher(sp.GetService<ILogger<ParentProcessWatcher>>()));
         services.AddSingleton<IAIToolRunState, AIToolRunState>();
