@@ -23,7 +23,7 @@ public class FileServiceClientTests(StubServerFixture server) : IClassFixture<St
 
     private FileServiceClient Client()
     {
-        var client = new FileServiceClient(StubServices.StubServer.BaseUrl(server.App), pollInterval: TimeSpan.FromMilliseconds(20));
+        var client = new FileServiceClient(StubServices.StubServer.BaseUrl(server.App));
         client.SetBearerToken("test-token");
         return client;
     }

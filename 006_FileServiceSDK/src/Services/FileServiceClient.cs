@@ -17,18 +17,17 @@ namespace FileService.SDK.Services;
 public class FileServiceClient : IFileServiceClient, IDisposable
 {
     private static readonly TimeSpan ScanTimeout = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);
 
     private readonly HttpClient _httpClient;
     private readonly ILogger<FileServiceClient> _logger;
-    private readonly TimeSpan _pollInterval;
     private volatile string? _token;
 
-    public FileServiceClient(string baseUrl, ILogger<FileServiceClient>? logger = null, TimeSpan? pollInterval = null)
+    public FileServiceClient(string baseUrl, ILogger<FileServiceClient>? logger = null)
     {
         // The trailing slash keeps the base URL's last path segment when routes are resolved against it.
         _httpClient = new HttpClient { BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/") };
         _logger = logger ?? NullLogger<FileServiceClient>.Instance;
-        _pollInterval = pollInterval ?? TimeSpan.FromSeconds(1);
     }
 
     public void SetBearerToken(string token) => _token = token;
@@ -74,7 +73,7 @@ public class FileServiceClient : IFileServiceClient, IDisposable
             }
             if (DateTime.UtcNow >= deadline)
                 throw new TimeoutException($"The virus scan of file {fileId} gave no verdict within {ScanTimeout}.");
-            await Task.Delay(_pollInterval);
+            await Task.Delay(PollInterval);
         }
     }
 
