@@ -28,8 +28,8 @@ public class Prediction
     public double? Rotation { get; set; }
 
     /// <summary>
-    /// For counts, what was counted (for example "Door" or "Sink"); callers match it against the
-    /// count names the user picked. Null for other kinds.
+    /// What the shape is (for example "Door" or "Sink" for a count): counts are matched against the
+    /// count names the user picked, and wall and window items are named from it too.
     /// </summary>
     [JsonPropertyName("label")]
     public string? Label { get; set; }
