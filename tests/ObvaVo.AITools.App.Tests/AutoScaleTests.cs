@@ -7,7 +7,7 @@ using ObvaVoHost;
 namespace ObvaVo.AITools.App.Tests;
 
 /// <summary>
-/// ai-autoscale past the licence gate (a token the test makes) on the AI API and host stand-ins:
+/// ai-autoscale past the licence gate (called directly with a plain bearer string) on the AI API and host stand-ins:
 /// a landscape, a portrait and an unreadable page.
 /// </summary>
 public sealed class AutoScaleTests : IAsyncLifetime, IDisposable
@@ -16,6 +16,7 @@ public sealed class AutoScaleTests : IAsyncLifetime, IDisposable
     private readonly ObvaVoHostApplication _host = new();
     private Microsoft.AspNetCore.Builder.WebApplication _server = null!;
     private ObvaVoService _obvaVo = null!;
+    private AITakeoffService _takeoff = null!;
     private AIAutoScaleCommand _command = null!;
     private string _landscape = "", _portrait = "", _broken = "";
 
@@ -28,13 +29,15 @@ public sealed class AutoScaleTests : IAsyncLifetime, IDisposable
         _broken = _host.AddPage("A1.03", image: "not an image"u8.ToArray()).GUID();
         _obvaVo = new ObvaVoService(new ObvaVoApplication(_host));
         var url = StubServices.StubServer.BaseUrl(_server);
-        _command = new AIAutoScaleCommand(_obvaVo, new AITakeoffService(new BoostClient(url), new SseEventService(url)), null!, null!);
+        _takeoff = new AITakeoffService(new BoostClient(url), new SseEventService(url));
+        _command = new AIAutoScaleCommand(_obvaVo, _takeoff, null!, null!);
     }
 
     [Fact]
     public async Task EachPageGetsItsScaleOrError_AndOnlyKeptPagesAreWritten()
     {
-        var (results, outcomes) = await _command.DetectScalesAsync("test-token", _obvaVo.LoadJobPages());
+        var (results, outcomes) = await _command.DetectScalesAsync("test-token", _obvaVo.LoadJobPages(),
+            submissions => _takeoff.SubmitPagesAsync("test-token", submissions));
 
         Assert.Equal([_landscape, _portrait, _broken], results.Select(r => r.PageGuid));
         Assert.Equal([48.0, 100.0], results.Take(2).Select(r => r.Scale!.FloatValue!.Value));

@@ -105,11 +105,11 @@ public class AIAutoScaleCommand(
     /// Sends the pages asking for the scale only and gives one result per page: its scale, or the
     /// error its analysis failed with. The outcomes are returned as well because applying a scale
     /// goes through the project the API returned. <paramref name="submit"/> sends the pages (the
-    /// command shows its progress dialog there); without it they go straight to the service.
+    /// command shows its progress dialog there).
     /// </summary>
     internal async Task<(List<AutoScalePageResult> Results, IReadOnlyList<PageOutcome> Outcomes)> DetectScalesAsync(
         string authToken, IReadOnlyList<PageEntry> pages,
-        Func<IReadOnlyList<PageSubmission>, Task<IReadOnlyList<PageOutcome>>>? submit = null)
+        Func<IReadOnlyList<PageSubmission>, Task<IReadOnlyList<PageOutcome>>> submit)
     {
         var submissions = pages
             .Where(p => !string.IsNullOrEmpty(p.ImagePath))
@@ -117,7 +117,7 @@ public class AIAutoScaleCommand(
                 obvaVo.GetPdfPageIndex(p.Guid), obvaVo.GetPageRotation(p.Guid)))
             .ToList();
 
-        var outcomes = await (submit ?? (all => takeoffService.SubmitPagesAsync(authToken, all)))(submissions);
+        var outcomes = await submit(submissions);
         var byPage = outcomes.ToDictionary(o => o.Page.PageGuid, StringComparer.OrdinalIgnoreCase);
 
         var results = pages.Select(p => byPage.GetValueOrDefault(p.Guid) switch
