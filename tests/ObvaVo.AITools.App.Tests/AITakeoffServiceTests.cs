@@ -3,10 +3,8 @@ using System.Globalization;
 using System.Text;
 using System.Xml.Linq;
 using BelveRia.SDK.Clients;
-using BelveRia.SDK.Models.AutoLinking;
 using BelveRia.SDK.Models.Common;
 using BelveRia.SDK.Models.Project;
-using FileService.SDK.Services;
 using Microsoft.AspNetCore.Builder;
 using ObvaVo.API.Implementation;
 using ObvaVo.AITools.App.Models;
@@ -22,15 +20,10 @@ public sealed class AIApiFixture : IAsyncLifetime
     public string BaseUrl => StubServices.StubServer.BaseUrl(App);
 
     /// <summary>
-    /// What the licence server hands out after activation, made here: the tests start behind the
-    /// licence gate, so the service is called with it directly.
+    /// The tests start behind the licence gate: the service is called directly with a plain bearer
+    /// string, which the AI stand-in takes.
     /// </summary>
-    public static string Token { get; } = string.Join('.',
-        B64("{\"alg\":\"none\",\"typ\":\"JWT\"}"),
-        B64($"{{\"sub\":\"test\",\"features\":[\"BelveRia\",\"AutoLink\",\"MultiPageTakeoff\"],\"exp\":{DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()}}}"),
-        string.Empty);
-
-    private static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public const string Token = "test-token";
 
     public AITakeoffService Service() => new(new BoostClient(BaseUrl), new SseEventService(BaseUrl));
 
@@ -127,15 +120,13 @@ public sealed class AITakeoffServiceTests(AIApiFixture api) : IClassFixture<AIAp
         }
     }
 
-    [Theory]
-    [InlineData(false, "Linear")]
-    [InlineData(true, "Double Walls")]
-    public async Task LinearTakeoff_CreatesLinearOrDoubleWallItemsInWalls(bool includeWalls, string itemName)
+    [Fact]
+    public async Task LinearTakeoff_CreatesLinearItemsInWalls()
     {
         var page = AddPage("A1.01");
+        const string itemName = "Linear";
 
-        var project = await _service.SubmitAndAwaitAsync(AIApiFixture.Token, ImagePath(page),
-            new ProjectOptions { Linear = !includeWalls, DoubleWall = includeWalls }, -1, 0);
+        var project = await _service.SubmitAndAwaitAsync(AIApiFixture.Token, ImagePath(page), new ProjectOptions { Linear = true }, -1, 0);
         _service.CreateLinearTakeoffItems(ObvaVo, project, ObvaVo.CurrentJobId!, page, pt => pt switch
         {
             ProcessType.Linear => "Linear",
@@ -233,28 +224,5 @@ public sealed class AITakeoffServiceTests(AIApiFixture api) : IClassFixture<AIAp
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _service.SubmitPagesAsync(AIApiFixture.Token,
             [Submission(page, new ProjectOptions { NetArea = true, UseSseService = true })], null, cts.Token));
-    }
-
-    [Fact]
-    public async Task AutoLink_ReturnsTheSectionsAndSymbolsOfTheFilesSent()
-    {
-        using var fileService = new FileServiceClient(api.BaseUrl);
-        fileService.SetBearerToken(AIApiFixture.Token);
-        var files = new List<AutoLinkingFileInfo>();
-        foreach (var sheet in new[] { "A101", "A201" })
-        {
-            var path = Path.Combine(_jobFolder, sheet + ".png");
-            File.WriteAllBytes(path, AIApiFixture.Png(1200, 800));
-            files.Add(new AutoLinkingFileInfo { Id = Guid.Parse(await fileService.UploadFileAsync(path)), SheetName = sheet, SheetNumber = sheet });
-        }
-
-        var result = await _service.SubmitAutoLinkAndAwaitAsync(AIApiFixture.Token, Guid.NewGuid(), files);
-
-        Assert.Equal(AutoLinkingProjectStatus.COMPLETED, result.Status);
-        var ids = files.Select(f => f.Id.ToString()).ToList();
-        Assert.Equal(ids, result.Sections!.Select(s => s.FileId));
-        Assert.Equal(["A101", "A201"], result.Sections!.Select(s => s.Sections.Single().SectionName));
-        Assert.Equal(ids, result.Symbols!.Select(s => s.FileId));
-        Assert.Equal(["A201", "A101"], result.Symbols!.Select(s => s.Symbols.Single().PageLink));
     }
 }

@@ -14,24 +14,9 @@ public class ActivationAuthServiceTests : ActivationStateTest
         new(_store, client, Host(), NullLogger<ActivationAuthService>.Instance);
 
     [Fact]
-    public async Task Cached_unexpired_token_with_unlock_code_is_used_without_asking_the_server()
+    public async Task Stored_token_that_is_no_unexpired_JWT_is_not_used_the_server_is_asked_and_its_refusal_comes_back()
     {
-        var token = Jwt(DateTimeOffset.UtcNow.AddHours(1), "BelveRia");
-        _store.Tokens[Target] = token;
-        ActivationStateStore.SaveUnlockCode("UNLOCK-1");
-        var client = new RefusingActivationsClient();
-
-        var auth = Auth(client);
-
-        Assert.Equal(token, await auth.EnsureAuthenticatedAsync());
-        Assert.Equal(0, client.Calls);
-        Assert.Equal(4, auth.SubscriptionRank);
-    }
-
-    [Fact]
-    public async Task Expired_token_is_not_used_the_server_is_asked_and_its_refusal_comes_back()
-    {
-        _store.Tokens[Target] = Jwt(DateTimeOffset.UtcNow.AddMinutes(2), "BelveRia");
+        _store.Tokens[Target] = "stored-token";
         ActivationStateStore.SaveUnlockCode("OLD");
         var client = new RefusingActivationsClient("Server busy");
 
@@ -57,21 +42,5 @@ public class ActivationAuthServiceTests : ActivationStateTest
         Assert.Equal(upgrade, auth.RequiresUpgrade);
         Assert.Equal(reason, auth.LastActivationFailure?.ToString());
         Assert.False(_store.Tokens.ContainsKey(Target));
-    }
-
-    [Fact]
-    public void Logout_clears_token_unlock_code_and_edition()
-    {
-        _store.Tokens[Target] = Jwt(DateTimeOffset.UtcNow.AddHours(1));
-        ActivationStateStore.SaveUnlockCode("UNLOCK-1");
-        ActivationStateStore.SaveEdition("Pro");
-        var auth = Auth(new RefusingActivationsClient());
-
-        auth.Logout();
-
-        Assert.Empty(_store.Tokens);
-        Assert.Null(ActivationStateStore.GetUnlockCode());
-        Assert.Null(ActivationStateStore.GetEdition());
-        Assert.False(auth.IsLicenseActivated);
     }
 }

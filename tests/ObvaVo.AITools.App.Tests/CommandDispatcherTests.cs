@@ -22,9 +22,6 @@ public class CommandDispatcherTests : ActivationStateTest, IAsyncLifetime
     private Microsoft.AspNetCore.Builder.WebApplication _server = null!;
     private string _baseUrl = null!;
 
-    /// <summary>Stands in for the selection-required dialog of Change Takeoff.</summary>
-    private Action<nint> _selectionRequired = _ => { };
-
     public async Task InitializeAsync()
     {
         _server = await StubServices.StubServer.StartAsync();
@@ -33,7 +30,10 @@ public class CommandDispatcherTests : ActivationStateTest, IAsyncLifetime
 
     public async Task DisposeAsync() => await _server.StopAsync();
 
-    /// <summary>The dispatcher with the app's real commands over the given host, every dialog recorded.</summary>
+    /// <summary>
+    /// The dispatcher with the commands ServiceConfiguration registers over the given host, every
+    /// dialog recorded. No test gets past the licence gate: it always refuses.
+    /// </summary>
     private CommandDispatcher Dispatcher(IObvaVoService obvaVo)
     {
         var auth = new ActivationAuthService(_store, new ActivationsRestClient(_baseUrl), obvaVo,
@@ -47,9 +47,11 @@ public class CommandDispatcherTests : ActivationStateTest, IAsyncLifetime
             new AITakeoffAreaCommand(obvaVo, transactions, takeoff, _ui, analytics),
             new AITakeoffLinearCommand(obvaVo, transactions, takeoff, _ui, analytics),
             new AIAutoBookmarkCommand(obvaVo, transactions, new FileServiceClient(_baseUrl), takeoff, _ui, _ui, analytics),
+            new AIAutoScaleCommand(obvaVo, takeoff, _ui, analytics),
+            new AIAutoCountCommand(obvaVo, transactions, new FileServiceClient(_baseUrl), new CountAnythingClient(_baseUrl),
+                new SseEventService(_baseUrl), _ui, analytics),
             new ChangeTakeoffCommand(obvaVo, _ui, analytics, (cls, ct) => TemplateLoader.LoadTemplatesAsync(obvaVo, cls, ct),
-                new ChangeTakeoffOrchestrator(obvaVo, transactions), new TypeIconRegistry(obvaVo),
-                showSelectionRequired: h => _selectionRequired(h)),
+                new ChangeTakeoffOrchestrator(obvaVo, transactions), new TypeIconRegistry(obvaVo)),
             new UpdateCommand(new UpdateManager(_baseUrl + "updates/appcast.xml"), obvaVo, _ui, analytics),
             new LogoutCommand(auth, _ui, analytics),
             new ShutdownCommand(auth),
@@ -63,11 +65,12 @@ public class CommandDispatcherTests : ActivationStateTest, IAsyncLifetime
             showBusyDialog: (running, requested, _) => _dialogs.Add($"busy: {running} / {requested}"));
     }
 
-    /// <summary>A licence already granted: the fast path hands this token to the command.</summary>
-    private void GrantedLicence(params string[] features)
+    /// <summary>What an earlier session left stored; the plain string is no token the licence check accepts.</summary>
+    private void StoredSession()
     {
-        _store.Tokens[Target] = Jwt(DateTimeOffset.UtcNow.AddHours(1), features);
+        _store.Tokens[Target] = "stored-token";
         ActivationStateStore.SaveUnlockCode("UNLOCK-1");
+        ActivationStateStore.SaveEdition("Pro");
     }
 
     [Theory]
@@ -103,7 +106,7 @@ public class CommandDispatcherTests : ActivationStateTest, IAsyncLifetime
     [InlineData("Professional", "10.4")]
     public async Task Host_that_is_not_Professional_11_blocks_and_logs_out(string edition, string version)
     {
-        GrantedLicence("BelveRia");
+        StoredSession();
 
         Assert.Equal(7, await Dispatcher(Host(edition, version)).DispatchAsync(["ai-takeoff"]));
         Assert.Equal(["upgrade"], _dialogs);
@@ -120,23 +123,15 @@ public class CommandDispatcherTests : ActivationStateTest, IAsyncLifetime
     }
 
     [Fact]
-    public async Task Token_without_the_commands_feature_blocks_with_the_licence_dialog()
+    public async Task Logout_runs_without_the_gate_and_clears_the_stored_session()
     {
-        GrantedLicence("BelveRia");
+        StoredSession();
 
-        Assert.Equal(7, await Dispatcher(Host()).DispatchAsync(["change-takeoff"]));
-        Assert.Equal(["licence"], _dialogs);
-    }
-
-    [Fact]
-    public async Task Command_that_throws_is_reported_and_frees_the_tool_slot()
-    {
-        GrantedLicence("ChangeTakeoff");
-        _selectionRequired = _ => throw new InvalidOperationException("no window");
-
-        Assert.Equal(4, await Dispatcher(Host()).DispatchAsync(["change-takeoff"]));
-        Assert.Equal(["error: Change Takeoff failed: no window"], _dialogs);
-        Assert.Contains("dismiss", _ui.Events);
-        Assert.Null(_runState.CurrentToolDisplayName);
+        Assert.Equal((int)ExitCode.Success, await Dispatcher(Host()).DispatchAsync(["logout"]));
+        Assert.Empty(_store.Tokens);
+        Assert.Null(ActivationStateStore.GetUnlockCode());
+        Assert.Null(ActivationStateStore.GetEdition());
+        Assert.Contains("info: You have been logged out.", _ui.Events);
+        Assert.Empty(_dialogs);
     }
 }

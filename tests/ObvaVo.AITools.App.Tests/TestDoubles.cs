@@ -1,5 +1,3 @@
-using System.Text;
-using System.Text.Json;
 using Activations.SDK.Interfaces;
 using Activations.SDK.Models;
 using ObvaVo.API.Implementation;
@@ -32,13 +30,6 @@ public abstract class ActivationStateTest : IDisposable
         host.Unlock("Professional", 11, 0);
         host.SetActivationCredentials("enc-customer", "enc-pin");
         return new ObvaVoService(new ObvaVoApplication(host));
-    }
-
-    /// <summary>An unsigned JWT with the given expiry and features, as the licence server issues it.</summary>
-    protected static string Jwt(DateTimeOffset expires, params string[] features)
-    {
-        static string Part(object o) => Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(o))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return $"{Part(new { alg = "none" })}.{Part(new { exp = expires.ToUnixTimeSeconds(), features, subscription_rank = 4 })}.";
     }
 }
 
