@@ -8,11 +8,10 @@ namespace StubServices;
 public static class BelveRiaImages
 {
     /// <summary>
-    /// Where the stand-in reads images a request names by file service id: the file service
-    /// stand-in's store, as the real API fetches them from the file service. Settable so images
-    /// that were never uploaded can be served. Unknown ids give null.
+    /// An image a request names by file service id, read from the file service stand-in's store,
+    /// as the real API fetches it from the file service. Unknown ids give null.
     /// </summary>
-    public static Func<string, byte[]?> FileContent { get; set; } = FileServiceEndpoints.Content;
+    public static byte[]? FileContent(string id) => FileServiceEndpoints.Content(id);
 
     /// <summary>
     /// Pixel size of a PNG (IHDR) or JPEG (first SOF marker); null for anything else, which the

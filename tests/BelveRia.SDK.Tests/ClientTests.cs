@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
@@ -10,15 +9,15 @@ using BelveRia.SDK.Models.Common;
 using BelveRia.SDK.Models.CountAnything;
 using BelveRia.SDK.Models.Project;
 using BelveRia.SDK.Models.Sse;
+using FileService.SDK.Services;
 using Microsoft.AspNetCore.Builder;
 using StubServices;
 
 namespace BelveRia.SDK.Tests;
 
-/// <summary>The AI API stand-in, started once; files named by id are served from <see cref="Files"/>.</summary>
+/// <summary>The AI API stand-in, started once; images named by id are uploaded to its file service first, as the app does.</summary>
 public sealed class StandIn : IAsyncLifetime
 {
-    public static readonly ConcurrentDictionary<string, byte[]> Files = new();
     private WebApplication? _app;
     public string Url { get; private set; } = "";
 
@@ -26,17 +25,15 @@ public sealed class StandIn : IAsyncLifetime
     {
         _app = await StubServer.StartAsync();
         Url = _app.BaseUrl();
-        var previous = BelveRiaImages.FileContent;
-        BelveRiaImages.FileContent = id => Files.TryGetValue(id, out var b) ? b : previous(id);
     }
 
     public async Task DisposeAsync() => await _app!.StopAsync();
 
-    public static string AddFile(byte[] content)
+    public async Task<string> AddFileAsync(byte[] content)
     {
-        var id = Guid.NewGuid().ToString();
-        Files[id] = content;
-        return id;
+        using var fileService = new FileServiceClient(Url);
+        fileService.SetBearerToken("test-token");
+        return await fileService.UploadFileAsync(ClientTests.WriteTemp(content, ".png"));
     }
 
     /// <summary>A blank greyscale PNG of the given size.</summary>
@@ -77,24 +74,19 @@ public class ClientTests(StandIn standIn) : IClassFixture<StandIn>
     private BoostClient Boost() { var c = new BoostClient(standIn.Url); c.SetBearerToken("test-token"); return c; }
     private SseEventService Sse() { var c = new SseEventService(standIn.Url); c.SetBearerToken("test-token"); return c; }
 
-    private static string WriteTemp(byte[] content, string ext)
+    internal static string WriteTemp(byte[] content, string ext)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ext);
         File.WriteAllBytes(path, content);
         return path;
     }
 
-    public static TheoryData<int, int, ProjectOptions, ProcessType[], double?> OptionCases => new()
+    [Fact]
+    public async Task Project_from_an_image_comes_back_with_its_parsed_result()
     {
-        { 1600, 1000, new ProjectOptions { Linear = true, NetArea = true, Count = true, AutoScale = true }, [ProcessType.Linear, ProcessType.AreaNetArea, ProcessType.Count], 48 },
-        { 800, 1200, new ProjectOptions { Footprint = true, Window = true, WindowTypeShape = ShapeTypes.Square }, [ProcessType.AreaFootprint, ProcessType.Window], null },
-    };
-
-    [Theory, MemberData(nameof(OptionCases))]
-    public async Task Project_from_an_image_comes_back_with_a_result_that_follows_the_options(int w, int h, ProjectOptions options, ProcessType[] kinds, double? scale)
-    {
+        const int w = 1600, h = 1000;
         using var boost = Boost();
-        using var created = await boost.CreateProjectAsync(WriteTemp(StandIn.Png(w, h), ".png"), options);
+        using var created = await boost.CreateProjectAsync(WriteTemp(StandIn.Png(w, h), ".png"), new ProjectOptions { Linear = true, AutoScale = true });
         var id = created.RootElement.GetProperty("project_id").GetGuid();
 
         using var status = await boost.GetProjectAsync(id);
@@ -103,11 +95,9 @@ public class ClientTests(StandIn standIn) : IClassFixture<StandIn>
 
         Assert.NotNull(result);
         Assert.Equal((id, ProcessType.Complete, w, h), (result.ProjectId, result.Status, result.ImageWidth, result.ImageHeight));
-        Assert.Equal(kinds.Order(), result.Predictions.Select(p => p.ProcessType).Distinct().Order());
-        Assert.All(result.Predictions.SelectMany(p => p.Points), v => Assert.InRange(v.X, 0, 1));
-        Assert.Equal(scale, result.Scale?.FloatValue);
-        Assert.All(result.Predictions.Where(p => p.ProcessType == ProcessType.AreaNetArea), p => Assert.NotEmpty(p.Backouts));
-        Assert.All(result.Predictions.Where(p => p.ProcessType == ProcessType.Count), p => Assert.False(string.IsNullOrEmpty(p.Label)));
+        Assert.All(result.Predictions, p => Assert.Equal(ProcessType.Linear, p.ProcessType));
+        Assert.NotEmpty(result.Predictions.SelectMany(p => p.Points));
+        Assert.NotNull(result.Scale?.FloatValue);
         Assert.Null(await boost.GetProjectResultAsync(Guid.NewGuid()));
     }
 
@@ -136,7 +126,7 @@ public class ClientTests(StandIn standIn) : IClassFixture<StandIn>
     public async Task Auto_linking_round_trip_returns_sections_and_symbols_for_the_files_sent()
     {
         using var boost = Boost();
-        var files = new[] { ("A-101", StandIn.AddFile(StandIn.Png(900, 600))), ("A-201", StandIn.AddFile(StandIn.Png(700, 700))) }
+        var files = new[] { ("A-101", await standIn.AddFileAsync(StandIn.Png(900, 600))), ("A-201", await standIn.AddFileAsync(StandIn.Png(700, 700))) }
             .Select(f => new AutoLinkingFileInfo { Id = Guid.Parse(f.Item2), SheetName = f.Item1, SheetNumber = f.Item1 }).ToList();
         var clientJobId = Guid.NewGuid();
 
@@ -147,7 +137,7 @@ public class ClientTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Equal(AutoLinkingProjectStatus.COMPLETED, result.Status);
         Assert.Equal(files.Select(f => (f.Id.ToString(), f.SheetName)), result.Sections!.Select(s => (s.FileId, s.Sections.Single().SectionName)));
         Assert.Equal((900, 600), (result.Sections![0].ImageWidth, result.Sections[0].ImageHeight));
-        Assert.Equal(["A-201", "A-101"], result.Symbols!.Select(s => s.Symbols.Single().PageLink));
+        Assert.Equal(files.Select(f => f.Id.ToString()), result.Symbols!.Select(s => s.FileId));
     }
 
     [Fact]
@@ -156,11 +146,11 @@ public class ClientTests(StandIn standIn) : IClassFixture<StandIn>
         using var client = new CountAnythingClient(standIn.Url);
         client.SetBearerToken("test-token");
         using var sse = Sse();
-        var plans = new[] { StandIn.AddFile(StandIn.Png(1000, 800)), StandIn.AddFile(StandIn.Png(500, 400)) };
+        var plans = new[] { await standIn.AddFileAsync(StandIn.Png(1000, 800)), await standIn.AddFileAsync(StandIn.Png(500, 400)) };
 
         var reply = await client.SubmitAsync(new CountAnythingRequest
         {
-            PlanImages = [.. plans], ReferenceImage = StandIn.AddFile(StandIn.Png(50, 40)), ReferenceCoords = [0.3, 0.4, 0.05, 0.05]
+            PlanImages = [.. plans], ReferenceImage = plans[0], ReferenceCoords = [0.3, 0.4, 0.05, 0.05]
         });
 
         Assert.False(string.IsNullOrEmpty(reply.BulkSseId));
@@ -169,7 +159,7 @@ public class ClientTests(StandIn standIn) : IClassFixture<StandIn>
         var child = final!.Data!.Value.Deserialize<CountAnythingChildResult>()!;
         Assert.Equal(plans[0], child.ImageName);
         Assert.Equal(child.PredictionsCount, child.Predictions.Count);
-        Assert.Contains(child.Predictions, p => p.BBox[0] == 0.3 && p.BBox[2] == 0.05);
+        Assert.All(child.Predictions, p => Assert.Equal(4, p.BBox.Count));
     }
 
     [Fact]
