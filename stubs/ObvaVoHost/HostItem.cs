@@ -84,11 +84,10 @@ public class HostItem
     public void Delete()
     {
         if (Parent == null) return;
-        var fullPath = FullPath();
         Parent._children.Remove(this);
         Parent = null;
         if (Folder != null && Directory.Exists(Folder)) Directory.Delete(Folder, recursive: true);
-        _host.ItemDeleted(this, fullPath);
+        _host.ItemDeleted(this);
     }
 
     public bool DeleteItem(object item)
@@ -208,7 +207,6 @@ public class HostItem
         child._properties.Add(new HostProperty(child, "Name", name, HostProperty.Text, null));
         _children.Add(child);
         child.Save();
-        _host.RaiseNewItem(child);
         return child;
     }
 
@@ -279,23 +277,18 @@ public class HostItem
 
     /// <summary>
     /// The file an Image property names: its GUID plus the first token of Type as extension,
-    /// in this item's folder; multipage pages use their document's.
+    /// in this item's folder.
     /// </summary>
     internal string? ImageFile()
     {
-        if (!string.IsNullOrEmpty(GetPropertyResultAsString("Page #"))) return Parent?.ImageFile();
         var image = GetProperty("Image");
         var type = GetPropertyResultAsString("Type")?.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         if (image == null || type == null || Folder == null) return null;
         return Path.Combine(Folder, image.GUID + "." + type.TrimStart('.').ToLowerInvariant());
     }
 
-    /// <summary>Writes the record and tells listeners; every property change ends here.</summary>
-    internal void Changed()
-    {
-        Save();
-        _host.RaiseItemChange(this);
-    }
+    /// <summary>Writes the record; every property change ends here.</summary>
+    internal void Changed() => Save();
 
     /// <summary>
     /// Evaluates a formula in this item's context. The host is a Windows program whose path

@@ -11,7 +11,6 @@
 //   host.SetActivationCredentials("enc-customer", "enc-pin");  // none until set
 //   var job = host.CreateJob(Path.Combine(tempDir, "Job 1")); // opens an empty job folder
 //   var page = host.AddPage("A1.01", 2000, 1000);             // page record and blank PNG image
-//   var pdfPages = host.AddDocument("Plans", 3, pdfBytes);   // multipage document, "Page #" children
 //   var area = host.AddItem(@"Job\Takeoff", "Area", "Walls"); // any item under a path, GUID or item
 //   host.AddStorage("Company", storageFolder);
 //   host.MakePageActive(page.GUID()); host.Select(section);   // current page and selection
@@ -49,20 +48,14 @@ public class ObvaVoHostApplication
 
     #region Host members
 
-    public event Action<string>? OnItemChange;
-    public event Action<string>? OnNewItem;
-    public event Action<string>? OnItemDelete;
-    public event Action? OnJobOpen;
-    public event Action? OnJobClose;
-
     public string CurrentVersion { get; set; } = string.Empty;
 
     public string Edition { get; set; } = string.Empty;
 
-    public bool IsBeta { get; set; }
+    public bool IsBeta { get; }
 
-    /// <summary>Window handle of the host; the stand-in has no window unless set.</summary>
-    public long Handle { get; set; }
+    /// <summary>Window handle of the host; the stand-in has no window.</summary>
+    public long Handle { get; }
 
     public string About => $"ObvaVo {Edition} {CurrentVersion}".Trim();
 
@@ -90,9 +83,7 @@ public class ObvaVoHostApplication
     {
         CloseJob();
         _job = JobFolder.Load(_root, filePath);
-        if (_job == null) return false;
-        OnJobOpen?.Invoke();
-        return true;
+        return _job != null;
     }
 
     public void CloseJob()
@@ -102,7 +93,6 @@ public class ObvaVoHostApplication
         _job = null;
         _selectedPage = null;
         _selection.Clear();
-        OnJobClose?.Invoke();
     }
 
     /// <summary>
@@ -214,7 +204,7 @@ public class ObvaVoHostApplication
     #region Stand-in setup
 
     /// <summary>Folder NewJobEx creates jobs in.</summary>
-    public string JobsFolder { get; set; } = Path.Combine(Path.GetTempPath(), "ObvaVoHost", "Jobs");
+    public string JobsFolder { get; } = Path.Combine(Path.GetTempPath(), "ObvaVoHost", "Jobs");
 
     /// <summary>Open BeginUpdate brackets; 0 when every BeginUpdate was matched.</summary>
     public int UpdateDepth { get; private set; }
@@ -247,7 +237,6 @@ public class ObvaVoHostApplication
             _job.CreateChild("Folder", name);
         }
 
-        OnJobOpen?.Invoke();
         return _job;
     }
 
@@ -263,28 +252,6 @@ public class ObvaVoHostApplication
         SetPageSize(page, width, height, rotate, pages.ChildCount() - 1);
         AttachImage(page, image ?? JobFolder.BlankPng(width, height), type);
         return page;
-    }
-
-    /// <summary>
-    /// Adds a multipage document under Job\Pages: the document item holds the file (Type, Image)
-    /// and one Page child per page with "Page #" = 0-based index in the file.
-    /// </summary>
-    public IReadOnlyList<HostItem> AddDocument(string name, int pageCount, byte[] file, string type = "PDF", int width = 2448, int height = 1584)
-    {
-        var pages = RequireJob().GetItem("Pages")!;
-        var document = pages.CreateChild("Document", name);
-        SetPageSize(document, width, height, 0, pages.ChildCount() - 1);
-        AttachImage(document, file, type);
-        var result = new List<HostItem>();
-        for (var i = 0; i < pageCount; i++)
-        {
-            var page = document.CreateChild("Page", $"{name} ({i + 1})");
-            SetPageSize(page, width, height, 0, i);
-            page.NewProperty("Page #", i.ToString(CultureInfo.InvariantCulture), HostProperty.Text);
-            result.Add(page);
-        }
-
-        return result;
     }
 
     /// <summary>
@@ -319,16 +286,11 @@ public class ObvaVoHostApplication
 
     #endregion
 
-    internal void RaiseNewItem(HostItem item) => OnNewItem?.Invoke(item.FullPath());
-
-    internal void RaiseItemChange(HostItem item) => OnItemChange?.Invoke(item.FullPath());
-
-    /// <summary>Drops a deleted item from the selection and the active page, then tells listeners.</summary>
-    internal void ItemDeleted(HostItem item, string fullPath)
+    /// <summary>Drops a deleted item from the selection and the active page.</summary>
+    internal void ItemDeleted(HostItem item)
     {
         _selection.RemoveAll(s => s.IsWithin(item));
         if (_selectedPage?.IsWithin(item) == true) _selectedPage = null;
-        OnItemDelete?.Invoke(fullPath);
     }
 
     private HostItem RequireJob() => _job ?? throw new InvalidOperationException("No job is open; call CreateJob first.");
