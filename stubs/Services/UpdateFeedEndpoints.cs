@@ -2,9 +2,9 @@
 // installers in a folder it serves, and the address of the subscription upgrade page.
 // Folder: setting UpdateFeed:Folder (e.g. --UpdateFeed:Folder=/path), else update-feed/ under the
 // content root; it is read on every request. An installer named <name>-<version>.exe or .msi
-// (e.g. ObvaVoAITools-1.4.0.exe, ObvaVoAITools-1.5.0-beta.1.msi) becomes one item whose length and
-// sparkle:signature (its SHA-256, hex) are computed from the file.
-using System.Security.Cryptography;
+// (e.g. ObvaVoAITools-1.4.0.exe, ObvaVoAITools-1.5.0-beta.1.msi) becomes one item whose length is the
+// file's. No sparkle:signature is written: in a real feed it holds the publisher's signature, which the
+// app does not read (it trusts an installer by its Authenticode signature at install).
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -55,15 +55,12 @@ public static class UpdateFeedEndpoints
 
     private static XElement Item(string path, string version, string baseUrl)
     {
-        using var stream = File.OpenRead(path);
-        var sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
         return new XElement("item",
             new XElement("title", $"Version {version}"),
             new XElement(Sparkle + "version", version),
             new XElement("enclosure",
                 new XAttribute("url", baseUrl + Uri.EscapeDataString(Path.GetFileName(path))),
-                new XAttribute("length", stream.Length),
-                new XAttribute("type", "application/octet-stream"),
-                new XAttribute(Sparkle + "signature", sha256)));
+                new XAttribute("length", new FileInfo(path).Length),
+                new XAttribute("type", "application/octet-stream")));
     }
 }

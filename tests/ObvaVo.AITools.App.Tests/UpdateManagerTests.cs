@@ -90,14 +90,14 @@ public sealed class UpdateManagerTests(UpdateFeedFixture feed) : IClassFixture<U
     }
 
     [Fact]
-    public async Task Download_Sha256Mismatch_YieldsNullAndNoPendingUpdate()
+    public async Task PendingUpdate_InstallerChangedAfterDownload_IsDropped()
     {
-        var item = (await Manager().CheckForUpdateAsync())!;
-        item.DownloadSignature = new string('0', 64);
+        var pending = (await Manager().DownloadAndAwaitAsync((await Manager().CheckForUpdateAsync())!, new Recorder()))!;
+        var bytes = File.ReadAllBytes(pending.InstallerPath);
+        bytes[0] ^= 0xFF;
+        File.WriteAllBytes(pending.InstallerPath, bytes);
 
-        Assert.Null(await Manager().DownloadAndAwaitAsync(item, new Recorder()));
         Assert.Null(Manager().GetPendingUpdate());
-        Assert.Empty(Directory.GetFiles(_storage));
     }
 
     [Fact]
