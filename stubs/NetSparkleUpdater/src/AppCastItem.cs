@@ -10,9 +10,6 @@ public class AppCastItem
 
     public string DownloadLink { get; set; } = string.Empty;
 
-    /// <summary>The enclosure's sparkle:signature, checked by whatever verifier the app chooses.</summary>
-    public string DownloadSignature { get; set; } = string.Empty;
-
     /// <summary>The enclosure's length in bytes; 0 when the feed gives none.</summary>
     public long UpdateSize { get; set; }
 }

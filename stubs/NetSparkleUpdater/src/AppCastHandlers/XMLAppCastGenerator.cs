@@ -31,7 +31,6 @@ public class XMLAppCastGenerator
             {
                 Version = version?.Trim() ?? string.Empty,
                 DownloadLink = enclosure?.Attribute("url")?.Value ?? string.Empty,
-                DownloadSignature = enclosure?.Attribute(SparkleNamespace + "signature")?.Value ?? string.Empty,
                 UpdateSize = long.TryParse(enclosure?.Attribute("length")?.Value, out var size) ? size : 0,
             });
         }
