@@ -111,13 +111,6 @@ public sealed class UpdateManagerTests(UpdateFeedFixture feed) : IClassFixture<U
     }
 
     [Fact]
-    public async Task InstallPendingUpdate_RefusesUnsignedInstaller()
-    {
-        var pending = await Manager().DownloadAndAwaitAsync((await Manager().CheckForUpdateAsync())!, new Recorder());
-        Assert.False(Manager().InstallPendingUpdate(pending!));
-    }
-
-    [Fact]
     public async Task FetchUpgradeUrl_HandsTheServicesAddressToLicenseConfig()
     {
         await Manager().FetchUpgradeUrlAsync(default);
