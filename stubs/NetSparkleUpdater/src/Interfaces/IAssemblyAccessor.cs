@@ -4,10 +4,5 @@ namespace NetSparkleUpdater.Interfaces;
 /// <summary>What the update check knows of the installed program; AssemblyVersion is the installed version.</summary>
 public interface IAssemblyAccessor
 {
-    string AssemblyCompany { get; }
-    string AssemblyCopyright { get; }
-    string AssemblyDescription { get; }
-    string AssemblyTitle { get; }
-    string AssemblyProduct { get; }
     string AssemblyVersion { get; }
 }
