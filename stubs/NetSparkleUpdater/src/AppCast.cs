@@ -4,5 +4,5 @@ namespace NetSparkleUpdater;
 /// <summary>A parsed appcast: the items it offers.</summary>
 public class AppCast
 {
-    public List<AppCastItem> Items { get; set; } = new();
+    public List<AppCastItem> Items { get; } = new();
 }
