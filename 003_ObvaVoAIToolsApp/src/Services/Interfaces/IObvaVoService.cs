@@ -315,7 +315,8 @@ public interface IObvaVoService
 
     /// <summary>
     /// Lets the user draw a rectangle on the current page and crops that region of the page
-    /// image into a temporary JPEG. Auto Count uses it as the reference symbol.
+    /// image into a temporary JPEG. Auto Count shows the crop as the reference symbol's preview
+    /// and sends the box with the whole page it was drawn on.
     ///
     /// Returns null when the drawing is cancelled or the rectangle is empty or lies off the
     /// page image.
