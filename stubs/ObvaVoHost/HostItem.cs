@@ -84,10 +84,11 @@ public class HostItem
     public void Delete()
     {
         if (Parent == null) return;
+        var fullPath = FullPath();
         Parent._children.Remove(this);
         Parent = null;
         if (Folder != null && Directory.Exists(Folder)) Directory.Delete(Folder, recursive: true);
-        _host.ItemDeleted(this);
+        _host.ItemDeleted(this, fullPath);
     }
 
     public bool DeleteItem(object item)
@@ -207,6 +208,7 @@ public class HostItem
         child._properties.Add(new HostProperty(child, "Name", name, HostProperty.Text, null));
         _children.Add(child);
         child.Save();
+        _host.RaiseNewItem(child);
         return child;
     }
 
@@ -287,8 +289,12 @@ public class HostItem
         return Path.Combine(Folder, image.GUID + "." + type.TrimStart('.').ToLowerInvariant());
     }
 
-    /// <summary>Writes the record; every property change ends here.</summary>
-    internal void Changed() => Save();
+    /// <summary>Writes the record and tells listeners; every property change ends here.</summary>
+    internal void Changed()
+    {
+        Save();
+        _host.RaiseItemChange(this);
+    }
 
     /// <summary>
     /// Evaluates a formula in this item's context. The host is a Windows program whose path

@@ -48,6 +48,12 @@ public class ObvaVoHostApplication
 
     #region Host members
 
+    public event Action<string>? OnItemChange;
+    public event Action<string>? OnNewItem;
+    public event Action<string>? OnItemDelete;
+    public event Action? OnJobOpen;
+    public event Action? OnJobClose;
+
     public string CurrentVersion { get; set; } = string.Empty;
 
     public string Edition { get; set; } = string.Empty;
@@ -83,7 +89,9 @@ public class ObvaVoHostApplication
     {
         CloseJob();
         _job = JobFolder.Load(_root, filePath);
-        return _job != null;
+        if (_job == null) return false;
+        OnJobOpen?.Invoke();
+        return true;
     }
 
     public void CloseJob()
@@ -93,6 +101,7 @@ public class ObvaVoHostApplication
         _job = null;
         _selectedPage = null;
         _selection.Clear();
+        OnJobClose?.Invoke();
     }
 
     /// <summary>
@@ -237,6 +246,7 @@ public class ObvaVoHostApplication
             _job.CreateChild("Folder", name);
         }
 
+        OnJobOpen?.Invoke();
         return _job;
     }
 
@@ -286,11 +296,16 @@ public class ObvaVoHostApplication
 
     #endregion
 
-    /// <summary>Drops a deleted item from the selection and the active page.</summary>
-    internal void ItemDeleted(HostItem item)
+    internal void RaiseNewItem(HostItem item) => OnNewItem?.Invoke(item.FullPath());
+
+    internal void RaiseItemChange(HostItem item) => OnItemChange?.Invoke(item.FullPath());
+
+    /// <summary>Drops a deleted item from the selection and the active page, then tells listeners.</summary>
+    internal void ItemDeleted(HostItem item, string fullPath)
     {
         _selection.RemoveAll(s => s.IsWithin(item));
         if (_selectedPage?.IsWithin(item) == true) _selectedPage = null;
+        OnItemDelete?.Invoke(fullPath);
     }
 
     private HostItem RequireJob() => _job ?? throw new InvalidOperationException("No job is open; call CreateJob first.");

@@ -124,4 +124,37 @@ public sealed class ObvaVoApiTests : IDisposable
         Assert.Equal("255", area.GetPropertyResultAsString("Color"));
         Assert.False(cache.UpdateProperty(Guid.NewGuid().ToString("B"), "Color", "1"));
     }
+
+    [Fact]
+    public void Application_FromHostObject_RaisesHostEventsUntilDisposed()
+    {
+        var created = new List<string>();
+        _app.OnNewItem += (_, e) => created.Add(e.ItemPath);
+
+        _host.AddItem(@"Job\Takeoff", "Area", "Walls");
+        _app.Dispose();
+        _host.AddItem(@"Job\Takeoff", "Area", "Floors");
+
+        Assert.Equal([@"Job\Takeoff\Walls"], created);
+    }
+
+    [Fact]
+    public void JobCache_FollowsHostChangesAndDeletesOfFileLoadedItems()
+    {
+        var area = _host.AddItem(@"Job\Takeoff", "Area", "Walls");
+        using var cache = new JobCache(_app);
+        cache.Initialize(_app.GetItem("Job")!);
+        var page = cache.GetItem(_page.GUID())!;
+        var imagePath = page.Properties["ImagePath"];
+        var removed = new List<string>();
+        cache.ItemRemoved += (_, e) => removed.Add(e.Guid);
+
+        _page.SetPropertyFormula("Scale", "1/8");
+        area.Delete();
+
+        Assert.Equal(("1/8", imagePath), (page.Properties["Scale"], page.Properties["ImagePath"]));
+        Assert.Equal(_page.GetProperty("Image")!.GUID, page.Properties["Image@GUID"]);
+        Assert.Equal([area.GUID()], removed);
+        Assert.Null(cache.GetItem(area.GUID()));
+    }
 }

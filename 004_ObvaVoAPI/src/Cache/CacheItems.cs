@@ -431,7 +431,12 @@ namespace ObvaVo.API.Cache
                     existing.ItemClass = item.ItemClass;
                     existing.ItemRef = item;
                     // Properties are rebuilt from the live item, so ones deleted in the
-                    // application also disappear here.
+                    // application also disappear here. The entries the file load adds (a
+                    // property's "@GUID", a page's ImagePath) are rebuilt from the live values too.
+                    var guidNames = existing.Properties.Keys
+                        .Where(key => key.EndsWith("@GUID", StringComparison.OrdinalIgnoreCase))
+                        .Select(key => key[..^5])
+                        .ToHashSet(StringComparer.OrdinalIgnoreCase);
                     existing.Properties.Clear();
 
                     int count = item.PropertyCount();
@@ -441,7 +446,16 @@ namespace ObvaVo.API.Cache
                         if (propertyObj != null && !string.IsNullOrEmpty(propertyObj.Name))
                         {
                             existing.Properties[propertyObj.Name] = propertyObj.ResultAsString;
+                            if (guidNames.Contains(propertyObj.Name) && !string.IsNullOrEmpty(propertyObj.Guid))
+                            {
+                                existing.Properties[propertyObj.Name + "@GUID"] = propertyObj.Guid;
+                            }
                         }
+                    }
+
+                    if (existing.ItemClass == "Page" && !string.IsNullOrEmpty(existing.DataXMLPath))
+                    {
+                        existing.Properties["ImagePath"] = ResolveImagePath(existing.DataXMLPath, existing.Properties) ?? string.Empty;
                     }
 
                     ItemChanged?.Invoke(this, new CacheItemEventArgs(itemGuid, e.ItemPath, existing));
@@ -496,11 +510,11 @@ namespace ObvaVo.API.Cache
                 CachedItem? match = null;
                 string? guidMatch = null;
 
-                // Matching is by FullPath, which stays empty for file-loaded items until resolved
-                // or changed, so such items cannot be found here.
+                // Matching is by FullPath; a file-loaded item that was never resolved or changed
+                // has none yet, so its path is built from the cached names up its parents.
                 foreach (var pair in _items)
                 {
-                    if (string.Equals(pair.Value.FullPath, e.ItemPath, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(PathOf(pair.Value), e.ItemPath, StringComparison.OrdinalIgnoreCase))
                     {
                         match = pair.Value;
                         guidMatch = pair.Key;
@@ -527,6 +541,15 @@ namespace ObvaVo.API.Cache
                 // COM event on RCW; don't crash if item lookup fails
             }
         }
+
+        /// <summary>
+        /// The item's FullPath, or for one without it the names from the top cached item down,
+        /// joined with backslashes as the application's paths are ("Job\Pages\A1.01").
+        /// </summary>
+        private string PathOf(CachedItem item) =>
+            !string.IsNullOrEmpty(item.FullPath) ? item.FullPath
+            : _items.TryGetValue(item.ParentGuid, out var parent) ? PathOf(parent) + "\\" + item.Name
+            : item.Name;
 
         /// <summary>
         /// Closing the job empties the cache and unhooks events; Initialize must be called again.

@@ -49,9 +49,13 @@ public class ObvaVoApplication : IObvaVo, IDisposable
     {
         _logger = logger;
         _enableEvents = enableEvents;
-        // This constructor skips Initialize, so no event sink is ever hooked here and enableEvents
-        // is only stored.
+        // This constructor skips Initialize, so the event sink is hooked here on the given object.
         _comObject = comObject ?? throw new ArgumentNullException(nameof(comObject));
+        if (_enableEvents)
+        {
+            _eventSink = new ObvaVoEventSink(this, _logger);
+            _eventSink.HookEvents(_comObject);
+        }
     }
 
     private void Initialize()

@@ -14,6 +14,13 @@ namespace ObvaVo.API.Implementation
         private object? _comObject;
         private bool _disposed;
 
+        // The handlers HookEvents attached, kept so UnhookEvents can remove them again.
+        private Action<string>? _itemChangeHandler;
+        private Action<string>? _newItemHandler;
+        private Action<string>? _deleteItemHandler;
+        private Action? _jobOpenHandler;
+        private Action? _jobCloseHandler;
+
         public ObvaVoEventSink(ObvaVoApplication application, Action<string>? logger = null)
         {
             _application = application;
@@ -46,6 +53,7 @@ namespace ObvaVo.API.Implementation
                 // Each subscription runs in order; if one throws, the ones before it stay attached
                 // and the ones after are skipped.
                 app.OnItemChange += itemChangeHandler;
+                _itemChangeHandler = itemChangeHandler;
                 Log("✓ Subscribed to OnItemChange");
 
                 // Subscribe to OnNewItem  
@@ -55,6 +63,7 @@ namespace ObvaVo.API.Implementation
                     _application.RaiseOnNewItem(itemPath);
                 });
                 app.OnNewItem += newItemHandler;
+                _newItemHandler = newItemHandler;
                 Log("✓ Subscribed to OnNewItem");
 
                 // Subscribe to OnItemDelete
@@ -64,6 +73,7 @@ namespace ObvaVo.API.Implementation
                     _application.RaiseOnItemDelete(itemPath);
                 });
                 app.OnItemDelete += deleteItemHandler;
+                _deleteItemHandler = deleteItemHandler;
                 Log("✓ Subscribed to OnItemDelete");
 
                 // Subscribe to OnJobOpen
@@ -73,6 +83,7 @@ namespace ObvaVo.API.Implementation
                     _application.RaiseOnJobOpen();
                 });
                 app.OnJobOpen += jobOpenHandler;
+                _jobOpenHandler = jobOpenHandler;
                 Log("✓ Subscribed to OnJobOpen");
 
                 // Subscribe to OnJobClose
@@ -82,6 +93,7 @@ namespace ObvaVo.API.Implementation
                     _application.RaiseOnJobClose();
                 });
                 app.OnJobClose += jobCloseHandler;
+                _jobCloseHandler = jobCloseHandler;
                 Log("✓ Subscribed to OnJobClose");
 
                 Log("✓ All event subscriptions completed");
@@ -104,10 +116,18 @@ namespace ObvaVo.API.Implementation
             
             try
             {
-                // Only the stored reference is dropped; the five handlers added in HookEvents are
-                // never removed, so the COM object can still raise them into _application after
-                // this.
+                // The handlers HookEvents attached are removed, so the COM object no longer raises
+                // them into _application; the stored reference is dropped first.
+                dynamic? app = _comObject;
                 _comObject = null;
+                if (app != null)
+                {
+                    if (_itemChangeHandler != null) app.OnItemChange -= _itemChangeHandler;
+                    if (_newItemHandler != null) app.OnNewItem -= _newItemHandler;
+                    if (_deleteItemHandler != null) app.OnItemDelete -= _deleteItemHandler;
+                    if (_jobOpenHandler != null) app.OnJobOpen -= _jobOpenHandler;
+                    if (_jobCloseHandler != null) app.OnJobClose -= _jobCloseHandler;
+                }
                 Log("✓ Event references cleared");
             }
             catch (Exception ex)
