@@ -39,12 +39,14 @@ internal static class PdfImageExtractor {
                 // WinWebPCore) only guarantees destination sizes up to ~10800 px on the longest
                 // edge; anything larger is rejected, so the renderer returns no pixels and
                 // BitmapDecoder.Create throws "Bitmap Source cannot be null".
+                var (defaultWidth, defaultHeight) = PageImageConverter.CapRenderDimensions(
+                    (int)Math.Round(pdfPage.Size.Width * 300 / 96.0), (int)Math.Round(pdfPage.Size.Height * 300 / 96.0));
                 var renderOptions = new Windows.Data.Pdf.PdfPageRenderOptions {
-                    DestinationWidth = targetWidth > 0 ? (uint)targetWidth : (uint)Math.Round(pdfPage.Size.Width * 300 / 96.0),
-                    DestinationHeight = targetHeight > 0 ? (uint)targetHeight : (uint)Math.Round(pdfPage.Size.Height * 300 / 96.0),
+                    DestinationWidth = targetWidth > 0 ? (uint)targetWidth : (uint)defaultWidth,
+                    DestinationHeight = targetHeight > 0 ? (uint)targetHeight : (uint)defaultHeight,
                 };
-                // Without an explicit target the page renders at 300 DPI from its 96-DPI size:
-                // 816×1056 becomes 2550×3300.
+                // Without an explicit target the page renders at 300 DPI from its 96-DPI size,
+                // capped to that limit: 816×1056 becomes 2550×3300.
                 pdfPage.RenderToStreamAsync(stream, renderOptions).GetAwaiter().GetResult();
 
                 // Rewinds to the start; the render leaves the position at the end of the written

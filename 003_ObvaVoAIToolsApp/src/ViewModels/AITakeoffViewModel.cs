@@ -451,6 +451,9 @@ public class AITakeoffViewModel : ObservableObject, IClosableViewModel
             // Painting also turns on Linear, so painting alone still produces linear output.
             options.Linear = true;
             options.DoubleWall = true;
+            // The service takes one wall shape; a painting shape, when chosen, is the one sent.
+            if (PaintingShapeTag != ShapeTypes.None)
+                options.WallTypeShape = PaintingShapeTag;
         }
 
         // Existing walls are read regardless of Walls or the selected tab, and the mode is copied

@@ -2,7 +2,6 @@ using ObvaVo.AITools.App.Helpers;
 using ObvaVo.AITools.App.ViewModels;
 using System;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace ObvaVo.AITools.App.Views;
@@ -14,6 +13,10 @@ namespace ObvaVo.AITools.App.Views;
 /// </summary>
 public class AIToolsDialogBase : Window
 {
+    // DialogResult may be set only on a window opened by ShowDialog; another modal window on the
+    // thread does not make this one modal.
+    private bool _shownModally;
+
     public AIToolsDialogBase()
     {
         ShowInTaskbar = false;
@@ -35,11 +38,18 @@ public class AIToolsDialogBase : Window
             vm.RequestClose += success =>
             {
                 // Check if dialog is modal before setting DialogResult
-                if (ComponentDispatcher.IsThreadModal)
+                if (_shownModally)
                     DialogResult = success;
                 Close();
             };
         }
+    }
+
+    /// <summary>Shows the dialog modally and remembers it, so a close request sets DialogResult.</summary>
+    public new bool? ShowDialog()
+    {
+        _shownModally = true;
+        return base.ShowDialog();
     }
 
     protected virtual void OnDialogContentRendered(object? sender, EventArgs e)
