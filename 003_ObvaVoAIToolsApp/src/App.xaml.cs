@@ -265,7 +265,10 @@ public partial class App : System.Windows.Application
                 subscriptionLabel, activated, hasLicense, hasNetwork);
 
             statusItem.Text = statusText;
+            // The dot is drawn anew each time, so the one it replaces is released.
+            var previousDot = statusItem.Image;
             statusItem.Image = CreateStatusDot(activated);
+            previousDot?.Dispose();
 
             licenseItem.Text = licenseText;
         };
@@ -773,10 +776,10 @@ public partial class App : System.Windows.Application
                 // the user cancelled the panel.
                 var planService = _serviceProvider.GetService<IObvaVoService>();
 
-                // PS is mid-something — refuse rather than yank the panel away and
+                // An AI tool is mid-run — refuse rather than yank the panel away and
                 // interrupt the user's work. Re-evaluated at click time so the user
                 // can retry as soon as they finish.
-                if (planService != null && planService.IsActivated)
+                if (_serviceProvider.GetService<IAIToolRunState>()?.CurrentToolDisplayName != null)
                 {
                     var notifications = _serviceProvider.GetService<INotificationService>();
                     notifications?.ShowInfo(PluginBusyException.DefaultMessage);

@@ -105,9 +105,12 @@ public class ObvaVoService : IObvaVoService
             // ObvaVo has at that moment.
             SetInitalCursorState();
 
-            // A new connection means a new ObvaVo instance; force re-resolution of cached handles.
+            // A new connection means a new ObvaVo instance; force re-resolution of cached handles
+            // and of the raw COM object behind the new wrapper.
             _resolvedWindowHandle = IntPtr.Zero;
             _pageDockHandle = IntPtr.Zero;
+            _rawCom = null;
+            _dynCom = null;
         }
         catch (Exception ex)
         {
@@ -725,7 +728,9 @@ public class ObvaVoService : IObvaVoService
         }
 
         var resolved = ResolvePageDimensions(pageId, fallbackWidth, fallbackHeight);
-        _pageDimensionCache[pageId] = resolved;
+        // A 0x0 result is not cached, so a later caller's own dimensions still count.
+        if (resolved.Width > 0 && resolved.Height > 0)
+            _pageDimensionCache[pageId] = resolved;
         return resolved;
     }
 
@@ -2381,8 +2386,8 @@ public class ObvaVoService : IObvaVoService
         if (_rawCom is not null) return _rawCom;
         var field = typeof(ObvaVoApplication).GetField("_comObject",
             BindingFlags.NonPublic | BindingFlags.Instance);
-        // The raw COM object is pulled from the wrapper's private field and cached. It is not
-        // reset on reconnect, so it keeps pointing at the first connection's object.
+        // The raw COM object is pulled from the wrapper's private field and cached until the next
+        // connect resets it.
         _rawCom = field?.GetValue(_obvaVo)
             ?? throw new InvalidOperationException("ObvaVo.API wrapper layout changed — _comObject field not found.");
         return _rawCom;
