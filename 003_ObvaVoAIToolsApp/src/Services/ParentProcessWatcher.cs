@@ -23,6 +23,7 @@ public sealed class ParentProcessWatcher : IParentProcessWatcher, IDisposable
     private readonly ILogger<ParentProcessWatcher> _logger;
     private IWatchedProcess? _parent;
     private bool _disposed;
+    private int _exitSignaled;
 
     public ParentProcessWatcher(ILogger<ParentProcessWatcher>? logger = null)
         : this(EnumerateRealObvaVoProcesses, logger) { }
@@ -74,6 +75,9 @@ public sealed class ParentProcessWatcher : IParentProcessWatcher, IDisposable
 
     private void OnParentExited(object? sender, EventArgs e)
     {
+        // The real Exited callback and the synthesized call in Start can both arrive; only the
+        // first signals.
+        if (Interlocked.Exchange(ref _exitSignaled, 1) != 0) return;
         _logger.LogInformation("Parent ObvaVo process exited — signaling self-shutdown.");
         // Handler exceptions are caught so a failing subscriber cannot crash the Exited callback
         // thread.

@@ -47,9 +47,12 @@ public class SingleInstanceService : ISingleInstanceService
 
     public bool IsAlreadyRunning()
     {
-        // This only checks whether the mutex exists. It takes no ownership, and the handle is
-        // discarded.
-        return System.Threading.Mutex.TryOpenExisting(_mutexName, out _);
+        // This only checks whether the mutex exists. It takes no ownership, and the opened handle
+        // is released at once.
+        if (!System.Threading.Mutex.TryOpenExisting(_mutexName, out var existing))
+            return false;
+        existing.Dispose();
+        return true;
     }
 
     public bool TryAcquire()

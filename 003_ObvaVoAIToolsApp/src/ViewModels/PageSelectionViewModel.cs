@@ -101,6 +101,7 @@ public partial class PageSelectionViewModel : ObservableObject, IClosableViewMod
 
         OnPropertyChanged(nameof(TotalCount));
         OnPropertyChanged(nameof(SelectedCount));
+        OnPropertyChanged(nameof(IsAtSelectionLimit));
         SubmitCommand.NotifyCanExecuteChanged();
     }
 

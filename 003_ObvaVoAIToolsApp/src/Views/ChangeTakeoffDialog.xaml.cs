@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using ObvaVo.AITools.App.Helpers;
 using ObvaVo.AITools.App.Models;
 using ObvaVo.AITools.App.ViewModels;
 
@@ -57,8 +58,10 @@ public partial class ChangeTakeoffDialog : AIToolsDialogBase
         }
         catch (Exception ex)
         {
-            // Failures are only logged. Nothing is rethrown or shown to the user.
+            // Nothing is rethrown. The node is collapsed again, so expanding it retries the load.
             System.Diagnostics.Debug.WriteLine($"[ChangeTakeoff] OnTreeViewItemExpanded load failed: {ex.Message}");
+            tvi.IsExpanded = false;
+            DialogHelpers.ShowWarningMessageBox($"The items could not be loaded: {ex.Message}", "Change Takeoff");
         }
     }
 }
