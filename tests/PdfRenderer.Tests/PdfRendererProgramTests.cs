@@ -61,8 +61,8 @@ public class PdfRendererProgramTests : IDisposable
         var output = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
         var configuration = output.Parent!.Name;
         var root = output;
-        while (!Directory.Exists(Path.Combine(root.FullName, "001_part"))) root = root.Parent!;
-        return Path.Combine(root.FullName, "001_part", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "PdfRenderer.exe" : "PdfRenderer");
+        while (!Directory.Exists(Path.Combine(root.FullName, "PdfRenderer"))) root = root.Parent!;
+        return Path.Combine(root.FullName, "PdfRenderer", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "PdfRenderer.exe" : "PdfRenderer");
     }
 
     /// <summary>A one-page US Letter PDF with a filled square, written object by object with its xref table.</summary>
