@@ -53,7 +53,7 @@ class Program
             // Input 90 maps to a 270-degree clockwise transform, i.e. a counterclockwise quarter
             // turn, and 270 maps to 90 clockwise; any value other than 90, 180 or 270 leaves the
             // page unrotated.
-            BitmapRotation wbRotation = rotation switch
+            BitmapRotation bitmapRotation = rotation switch
             {
                 90 => BitmapRotation.Clockwise270Degrees,
                 180 => BitmapRotation.Clockwise180Degrees,
@@ -62,7 +62,7 @@ class Program
             };
 
             BitmapDecoder decoder = await BitmapDecoder.CreateAsync(memStream);
-            var transform = new BitmapTransform { Rotation = wbRotation };
+            var transform = new BitmapTransform { Rotation = bitmapRotation };
             using SoftwareBitmap softwareBitmap = await decoder.GetSoftwareBitmapAsync(
                 BitmapPixelFormat.Bgra8,
                 BitmapAlphaMode.Premultiplied,
