@@ -88,7 +88,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
             if (welcomeResult != true)
             {
                 _logger.LogInformation("User cancelled from welcome dialog");
-                return 3; // cancelled
+                return (int)ExitCode.OperationCancelled;
             }
 
             if (welcomeVm.DontShowAgain)
@@ -118,21 +118,21 @@ public class AIAutoBookmarkCommand : IPluginCommand
             _logger.LogError(ex, "Failed to load pages");
             pageDialog.Close();
             _notifications.ShowError("Failed to load pages from ObvaVo.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         if (allPages.Count == 0)
         {
             pageDialog.Close();
             _notifications.ShowError("No pages found in the current ObvaVo job.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         if (allPages.Count < 2)
         {
             pageDialog.Close();
             _notifications.ShowError("Auto Bookmark requires at least 2 pages in the current job.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         _logger.LogInformation("Found {PageCount} pages for Auto Bookmark", allPages.Count);
@@ -149,14 +149,14 @@ public class AIAutoBookmarkCommand : IPluginCommand
         if (dialogResult != true)
         {
             _logger.LogInformation("User cancelled Auto Bookmark dialog");
-            return 3;
+            return (int)ExitCode.OperationCancelled;
         }
 
         var selectedPageGuids = autoBookmarkVm.GetSelectedPageGuids();
         if (selectedPageGuids.Count < 2)
         {
             _notifications.ShowError("Auto Bookmark requires at least 2 selected pages.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         _logger.LogInformation("Selected {Count} pages for Auto Bookmark", selectedPageGuids.Count);
@@ -275,7 +275,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
             if (pageFsMap.Count < 2)
             {
                 _notifications.ShowError("Auto Bookmark requires at least 2 valid page images.");
-                return 4;
+                return (int)ExitCode.RequestFailed;
             }
 
             // Only files uploaded in this run wait for the scan. Reused cached ids go straight
@@ -291,7 +291,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
                     if (!isClean)
                     {
                         _notifications.ShowError($"File {fid} failed virus scanning.");
-                        return 4;
+                        return (int)ExitCode.RequestFailed;
                     }
                 }
                 _logger.LogInformation("All {Count} newly uploaded page files passed scanning", newlyUploadedFileIds.Count);
@@ -331,7 +331,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
             if (result.Status == AutoLinkingProjectStatus.FAILED)
             {
                 _notifications.ShowError($"Auto Bookmark failed: {result.Message}");
-                return 4;
+                return (int)ExitCode.RequestFailed;
             }
 
             if (result.Status == AutoLinkingProjectStatus.PARTIAL)
@@ -403,7 +403,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
             if (resultItems.Count == 0)
             {
                 _notifications.ShowError("Auto Bookmark did not detect any sections or symbols.");
-                return 4;
+                return (int)ExitCode.RequestFailed;
             }
 
             if (!string.IsNullOrEmpty(partialFailureMessage))
@@ -437,7 +437,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
                         ["symbolsFound"] = symbolsFound,
                         ["stage"] = "summary"
                     }, AnalyticsPageUrl);
-                    return 3;
+                    return (int)ExitCode.OperationCancelled;
                 }
             }
             else
@@ -457,7 +457,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
                 _notifications.ShowError(
                     "The active ObvaVo job changed while Auto Bookmark was running. " +
                     "No bookmarks were created — switch back to the original job and run Auto Bookmark again.");
-                return 4;
+                return (int)ExitCode.RequestFailed;
             }
 
             // Show non-blocking linking overlay while bookmarks/highlighters are written
@@ -655,7 +655,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
 
             _logger.LogInformation(resultMessage);
             _notifications.ShowSuccess(resultMessage);
-            return 0;
+            return (int)ExitCode.Success;
         }
         catch (Exception ex)
         {
@@ -665,7 +665,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
                 ["errorMessage"] = ex.Message
             }, AnalyticsPageUrl);
             _notifications.ShowError($"Auto Bookmark failed: {ex.Message}");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
     }
 

@@ -64,7 +64,7 @@ public class AIAutoCountCommand(
             if (welcomeDialog.ShowDialog() != true)
             {
                 _logger.LogInformation("User cancelled from welcome dialog");
-                return 3;
+                return (int)ExitCode.OperationCancelled;
             }
 
             if (welcomeViewModel.DontShowAgain)
@@ -84,7 +84,7 @@ public class AIAutoCountCommand(
             if (captured is null)
             {
                 _logger.LogInformation("No reference region was selected");
-                return 3;
+                return (int)ExitCode.OperationCancelled;
             }
 
             (referencePath, referenceBox, _) = captured.Value;
@@ -114,7 +114,7 @@ public class AIAutoCountCommand(
             if (dialogResult != true)
             {
                 _logger.LogInformation("User cancelled the Auto Count dialog");
-                return 3;
+                return (int)ExitCode.OperationCancelled;
             }
 
             break;
@@ -125,7 +125,7 @@ public class AIAutoCountCommand(
         if (pages.Count == 0)
         {
             notifications.ShowError("No pages were selected.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         try
@@ -142,7 +142,7 @@ public class AIAutoCountCommand(
                 ["shape"] = viewModel.SelectedShape.ToString()
             }, AnalyticsPageUrl);
 
-            return result.ItemGuid is null ? 4 : 0;
+            return result.ItemGuid is null ? (int)ExitCode.RequestFailed : (int)ExitCode.Success;
         }
         catch (Exception ex)
         {
@@ -152,7 +152,7 @@ public class AIAutoCountCommand(
                 ["errorMessage"] = ex.Message
             }, AnalyticsPageUrl);
             notifications.ShowError($"Auto Count failed: {ex.Message}");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
     }
 

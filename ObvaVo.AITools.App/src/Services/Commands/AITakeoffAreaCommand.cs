@@ -41,7 +41,7 @@ public class AITakeoffAreaCommand(
             _logger.LogInformation("User cancelled the area selection dialog");
             // Returns 3 when the user cancels and 4 on a failure; 0 is the success code returned
             // further down.
-            return 3;
+            return (int)ExitCode.OperationCancelled;
         }
 
         var selectedArea = viewModel.SelectedAreaType;
@@ -60,7 +60,7 @@ public class AITakeoffAreaCommand(
         if (string.IsNullOrEmpty(filePath))
         {
             notifications.ShowError("No page is currently selected in ObvaVo.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         _logger.LogInformation("Current page file: {FilePath}", filePath);
@@ -123,7 +123,7 @@ public class AITakeoffAreaCommand(
                 "belveria://boost/area-takeoff");
 
             notifications.ShowSuccess("Boost Takeoff analysis complete.");
-            return 0;
+            return (int)ExitCode.Success;
         }
         catch (Exception ex)
         {
@@ -137,7 +137,7 @@ public class AITakeoffAreaCommand(
                 },
                 "belveria://boost/area-takeoff");
             notifications.ShowError($"Boost Takeoff failed: {ex.Message}");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
     }
 }

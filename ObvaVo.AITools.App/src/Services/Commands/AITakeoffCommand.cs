@@ -60,7 +60,7 @@ public class AITakeoffCommand(
             if (welcomeResult != true)
             {
                 _logger.LogInformation("User cancelled from welcome dialog");
-                return 3;
+                return (int)ExitCode.OperationCancelled;
             }
 
             // The flag is only ever set to true here. Unticking the box never clears an earlier
@@ -99,7 +99,7 @@ public class AITakeoffCommand(
         if (dialogResult != true)
         {
             _logger.LogInformation("User cancelled the AI Takeoff dialog");
-            return 3;
+            return (int)ExitCode.OperationCancelled;
         }
 
         notifications.ShowInfo("Starting Auto Takeoff…");
@@ -120,7 +120,7 @@ public class AITakeoffCommand(
         if (projectImages == null || projectImages.Count == 0)
         {
             notifications.ShowError("No pages found in the current ObvaVo job.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         // Without the multi-page entitlement, only the current page is analyzed, whatever the
@@ -132,7 +132,7 @@ public class AITakeoffCommand(
         if (selectedPageGuids.Count == 0)
         {
             notifications.ShowError("No pages were selected.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         _logger.LogInformation("AI Takeoff — Linear: {LinearCount}, Area: {AreaCount}, Count: {CountTotal}, Pages: {PageCount}, SelectedGuids: [{SelectedGuids}]",
@@ -176,7 +176,7 @@ public class AITakeoffCommand(
         if (submissions.Count == 0)
         {
             notifications.ShowError("No valid page images found.");
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         IReadOnlyList<PageOutcome> outcomes;
@@ -188,7 +188,7 @@ public class AITakeoffCommand(
         {
             _logger.LogInformation("User cancelled the multi-page analysis of {PageCount} page(s)", submissions.Count);
             notifications.ShowSuccess("Auto Takeoff cancelled.");
-            return 3;
+            return (int)ExitCode.OperationCancelled;
         }
 
         // A failed page is skipped rather than failing the whole run. The rest still feed into
@@ -225,7 +225,7 @@ public class AITakeoffCommand(
         if (pageResults.Count == 0)
         {
             notifications.ShowError(BuildAllPagesFailedMessage(firstPageError));
-            return 4;
+            return (int)ExitCode.RequestFailed;
         }
 
         if (pageResults.Count < submissions.Count)
@@ -310,7 +310,7 @@ public class AITakeoffCommand(
         var failedCount = selectedPageGuids.Count - pageResults.Count;
         var failureSuffix = failedCount > 0 ? $" {failedCount} page(s) could not be analyzed — see the log." : string.Empty;
         notifications.ShowSuccess($"Auto Takeoff complete: {pageResults.Count} page(s), {plan.ItemCount} item(s) created.{failureSuffix}");
-        return 0;
+        return (int)ExitCode.Success;
     }
 
     /// <summary>

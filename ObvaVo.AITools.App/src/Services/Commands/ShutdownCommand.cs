@@ -36,7 +36,7 @@ public class ShutdownCommand : IPluginCommand
 
         // Returns immediately; teardown runs in the background under the deadline.
         BoundedShutdown.Initiate(
-            exitCode: 0,
+            exitCode: (int)ExitCode.Success,
             hardDeadline: HardDeadline,
             teardown: TryDeactivateAsync);
 
