@@ -5,7 +5,6 @@ namespace ObvaVo.AITools.App.Services.Interfaces;
 
 /// <summary>
 /// Manages single-instance behavior using Windows named mutex and pipes.
-/// Implements SHA v4.2.2 specification for AI Tools single-instance dispatcher.
 /// </summary>
 public interface ISingleInstanceService : IDisposable
 {
