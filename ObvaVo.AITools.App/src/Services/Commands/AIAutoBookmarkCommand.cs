@@ -417,7 +417,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
             var symbolsFound = resultItems.Count(i => i.ItemType == "Symbol");
             var pagesSelected = selectedPageGuids.Count;
             // This uses the same 20-page cutoff as the log message in the else branch below.
-            var suppressedCallout = pagesSelected >= 20;
+            var suppressedCallout = pagesSelected >= AutoBookmarkSummaryViewModel.DurationWarningPageThreshold;
 
             // Page-count gate — for small batches go straight to the overlay/apply
             // step so users don't have to OK a summary for a 1–19 page run.
@@ -444,7 +444,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
             {
                 _logger.LogInformation(
                     "Auto Bookmark: skipping summary dialog ({Pages} pages < {Threshold})",
-                    pagesSelected, 20);
+                    pagesSelected, AutoBookmarkSummaryViewModel.DurationWarningPageThreshold);
             }
 
             // If the user switched jobs during model eval, every write below would address
