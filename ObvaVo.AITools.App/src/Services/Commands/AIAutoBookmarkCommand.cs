@@ -103,7 +103,7 @@ public class AIAutoBookmarkCommand : IPluginCommand
         pageDialog.SetOwnerFromHandle(resolvedHandle);
 
         var dialogTcs = new TaskCompletionSource<bool?>();
-        pageDialog.Closed += (_, _) => dialogTcs.TrySetResult(autoBookmarkVm.Confirmed ? true : false);
+        pageDialog.Closed += (_, _) => dialogTcs.TrySetResult(autoBookmarkVm.Confirmed);
 
         pageDialog.Show();
 
@@ -547,15 +547,12 @@ public class AIAutoBookmarkCommand : IPluginCommand
                             continue;
                         }
 
-                        var createWidth = sectionItem.ImageWidth;
-                        var createHeight = sectionItem.ImageHeight;
-
                         var (bookmarkGuid, bookmarkPath) = _obvaVo.CreateBookmark(
                             sectionItem.SourcePageGuid,
                             bookmarkName,
                             section.Coordinates.X1, section.Coordinates.Y1,
                             section.Coordinates.X2, section.Coordinates.Y2,
-                            createWidth, createHeight,
+                            sectionItem.ImageWidth, sectionItem.ImageHeight,
                             folderName);
 
                         RegisterSectionPath(sectionItem.SourcePageGuid, section.Id, bookmarkPath);
