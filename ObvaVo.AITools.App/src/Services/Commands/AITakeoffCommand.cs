@@ -113,8 +113,8 @@ public class AITakeoffCommand(
         // ----------------------------------------------------------------------
         if (!isMultiPageEnabled && projectImages is null)
         {
-            var job = await Task.Run(() => obvaVo.LoadJobPages());
-            projectImages = job.ToImageMap();
+            var jobPages = await Task.Run(() => obvaVo.LoadJobPages());
+            projectImages = jobPages.ToImageMap();
         }
 
         if (projectImages == null || projectImages.Count == 0)
