@@ -63,7 +63,7 @@ public sealed class RecordingUi : INotificationService, IUpdatingCanvasOverlay, 
     public void ShowInfo(string message) => Events.Add("info: " + message);
     public void ShowSuccess(string message) => Events.Add("success: " + message);
     public void ShowError(string message) => Events.Add("error: " + message);
-    public void ShowDownloadProgress(string message, double percent) => Events.Add("progress: " + message);
+    public void ShowDownloadProgress(string message, double fraction) => Events.Add("progress: " + message);
     public void Dismiss() => Events.Add("dismiss");
     public void Show(string message) => Events.Add("overlay: " + message);
     public void Show(int bookmarkCount, int linkCount, int pageCount, bool showDurationWarning) => Events.Add("linking overlay");

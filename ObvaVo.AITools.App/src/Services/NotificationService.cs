@@ -35,10 +35,10 @@ public class NotificationService : INotificationService
     public void ShowError(string message) => Show(message, Brushes.DarkRed, null, ErrorLifetime);
 
     /// <summary>
-    /// <paramref name="percent"/> is the fraction done, from 0 to 1, as the update download reports
+    /// <paramref name="fraction"/> is the fraction done, from 0 to 1, as the update download reports
     /// it; NaN or a negative value means the total is not known yet.
     /// </summary>
-    public void ShowDownloadProgress(string message, double percent) => Show(message, Brushes.Black, percent, null);
+    public void ShowDownloadProgress(string message, double fraction) => Show(message, Brushes.Black, fraction, null);
 
     public void Dismiss() => OnUiThread(() =>
     {

@@ -10,6 +10,6 @@ public interface INotificationService
     void ShowInfo(string message);
     void ShowSuccess(string message);
     void ShowError(string message);
-    void ShowDownloadProgress(string message, double percent);
+    void ShowDownloadProgress(string message, double fraction);
     void Dismiss();
 }
