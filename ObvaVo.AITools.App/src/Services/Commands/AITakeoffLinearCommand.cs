@@ -13,10 +13,6 @@ namespace ObvaVo.AITools.App.Services.Commands;
 /// </summary>
 public class AITakeoffLinearCommand : IPluginCommand
 {
-    /// <summary>
-    /// Command that runs AI linear or wall detection on the current page and turns the result into
-    /// measured items.
-    /// </summary>
     private readonly IObvaVoService _obvaVo;
     private readonly IObvaVoTransactions _transactions;
     private readonly AITakeoffService _takeoffService;

@@ -14,10 +14,6 @@ namespace ObvaVo.AITools.App.Services.Commands;
 /// </summary>
 public class ChangeTakeoffCommand : IPluginCommand
 {
-    /// <summary>
-    /// Command that moves or copies takeoff sections from the selected item to an existing item or
-    /// a template.
-    /// </summary>
     private readonly IObvaVoService _obvaVo;
     private readonly INotificationService _notifications;
     private readonly IPendoAnalyticsService _analytics;

@@ -8,11 +8,11 @@ using ObvaVo.AITools.App.Views;
 
 namespace ObvaVo.AITools.App.Services.Commands;
 
+/// <summary>
+/// Checks for, shows and installs plugin updates on user request.
+/// </summary>
 public class UpdateCommand : IPluginCommand
 {
-    /// <summary>
-    /// Checks for, shows and installs plugin updates on user request.
-    /// </summary>
     internal const string PluginItemGuid = "{F7A3B2C1-4D5E-6F78-9A0B-1C2D3E4F5A6B}";
 
     // Suppression property written to the plugin item when the update prompt is dismissed with "Don't show again".
