@@ -103,7 +103,7 @@ public partial class AutoBookmarkViewModel : ObservableObject, IClosableViewMode
         PagesView = CollectionViewSource.GetDefaultView(Pages);
         // The filter runs for each item on every Refresh, so changes to FilterText only take
         // effect when OnFilterTextChanged calls Refresh.
-        PagesView.Filter = new Predicate<object>(FilterPages);
+        PagesView.Filter = FilterPages;
     }
 
     #endregion
