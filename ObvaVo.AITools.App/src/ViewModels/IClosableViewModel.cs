@@ -4,11 +4,9 @@ namespace ObvaVo.AITools.App.ViewModels;
 
 /// <summary>
 /// Implemented by tool-tray ViewModels that can close their window. Exposes an
-/// event the host window wires to a real Close() call — the old hide-behind-lock
-/// trick on IAIToolWorkflowWindow does not work when no model-space lock is held.
+/// event the host window wires to a real Close() call.
 ///
-/// Argument: true = worker ran (caller must follow up with AsyncTaskService.PriorityExit),
-/// false = cancelled before any COM-affecting work (caller calls FinalizeClose only).
+/// Argument: true = confirmed, false = not confirmed; a modal dialog takes it as its DialogResult.
 /// </summary>
 public interface IClosableViewModel
 {
