@@ -482,23 +482,23 @@ public class ObvaVoService : IObvaVoService
     }
 
     /// <summary>
-    /// Resolves the image path for <paramref name="sp"/>. For multipage children the Image
+    /// Resolves the image path for <paramref name="page"/>. For multipage children the Image
     /// property and document Type live on the parent item. The resolved formula is written back
     /// to the item's <c>ImagePath</c> property. Returns an empty string when no Image property exists.
     /// </summary>
-    private string? LoadImagePath(IItem sp)
+    private string? LoadImagePath(IItem page)
     {
         // A non-empty "Page #" marks a page that is one page of a multi-page document. Its Image
         // and Type live on the parent item.
-        var isMultipage = !string.IsNullOrEmpty(sp.GetPropertyResultAsString("Page #"));
+        var isMultipage = !string.IsNullOrEmpty(page.GetPropertyResultAsString("Page #"));
         IItem imageOwner;
         if (isMultipage)
         {
-            imageOwner = sp.ParentItem() ?? throw new InvalidOperationException("Multipage child page has no parent item");
+            imageOwner = page.ParentItem() ?? throw new InvalidOperationException("Multipage child page has no parent item");
         }
         else
         {
-            imageOwner = sp;
+            imageOwner = page;
         }
 
         var typeStr = imageOwner.GetPropertyResultAsString("Type");
@@ -530,7 +530,7 @@ public class ObvaVoService : IObvaVoService
         // The image file is named after the Image property's GUID plus that extension.
         var imagePath = imageProperty.Guid + extension;
 
-        var cacheOnto = isMultipage ? imageOwner : sp;
+        var cacheOnto = isMultipage ? imageOwner : page;
         // The formula is written to the parent for multipage children, so every page of one
         // document shares a single ImagePath. Reading it back yields the folder-resolved path.
         cacheOnto.SetPropertyFormula("ImagePath", "[!FolderLocation]\\" + imagePath);
