@@ -1638,8 +1638,7 @@ public class ObvaVoService : IObvaVoService
 
         if (!string.IsNullOrWhiteSpace(folderName))
         {
-            var subfolder = folder.GetItem(folderName) ?? folder.NewItem("Folder", folderName);
-            folder = subfolder;
+            folder = folder.GetItem(folderName) ?? folder.NewItem("Folder", folderName);
         }
 
         var uniqueName = name;
