@@ -1431,10 +1431,10 @@ public class ObvaVoService : IObvaVoService
         var bag = new ConcurrentBag<(string Guid, string Name, string? Color)>();
         Parallel.ForEach(metaPaths, path =>
         {
-            var count = TryReadCountItem(path);
-            if (count is not null)
+            var countItem = TryReadCountItem(path);
+            if (countItem is not null)
             {
-                bag.Add(count.Value);
+                bag.Add(countItem.Value);
             }
         });
 
