@@ -97,7 +97,7 @@ public class CommandDispatcher : ICommandDispatcher
     {
         // Exit codes: 1 no args, 2 unknown command, 3 generic auth failure, 4 command threw, 7
         // blocked by a gate, 9 another tool is running.
-        if (args.Length == 0) return 1;
+        if (args.Length == 0) return ExitCodes.NoCommand;
 
         // Lowercasing is redundant with the OrdinalIgnoreCase match below; only args[0] is a name,
         // the rest passes to the command.
@@ -108,7 +108,7 @@ public class CommandDispatcher : ICommandDispatcher
         if (command is null)
         {
             // Unknown command — exit silently without a dialog.
-            return 2;
+            return ExitCodes.UnknownCommand;
         }
 
         // AITool-slot gate — block before we even dip into login. While any
@@ -122,7 +122,7 @@ public class CommandDispatcher : ICommandDispatcher
             // Handle 0 means the dialog opens with no owner window when the host service is
             // absent.
             ShowBusyDialogOnce(runningTool, requestedDisplay, _obvaVo?.ResolvedWindowHandle ?? 0);
-            return 9;
+            return ExitCodes.Busy;
         }
 
         // Unauthenticated commands (e.g. `login`) run without an auth gate.
@@ -243,7 +243,7 @@ public class CommandDispatcher : ICommandDispatcher
                 _logger.LogInformation("Blocked '{Command}' on TryEnter — '{Running}' won the slot race",
                     command.Name, runningTool);
                 ShowBusyDialogOnce(runningTool, displayName, _obvaVo?.ResolvedWindowHandle ?? 0);
-                return 9;
+                return ExitCodes.Busy;
             }
             claimed = true;
         }
@@ -261,7 +261,7 @@ public class CommandDispatcher : ICommandDispatcher
 
             var display = command.DisplayName ?? "ObvaVo AI Tools";
             _showError($"{display} failed: {ex.Message}", display);
-            return 4;
+            return ExitCodes.CommandFailed;
         }
         finally
         {
